@@ -1,5 +1,4 @@
 using Autodesk.Revit.UI;
-using AdpSDKCSharpWrapper;
 using System.Reflection;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using System;

@@ -63,9 +63,9 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         public BaseMaterial(Document document, string name, byte red, byte green, byte blue)
         {
-            var Materials = new FilteredElementCollector(document).WherePasses(new ElementClassFilter(typeof(Material))).Cast<Material>();
+            var Materials = new FilteredElementCollector(document).WherePasses(new ElementClassFilter(typeof(Autodesk.Revit.DB.Material))).Cast<Autodesk.Revit.DB.Material>();
             Element materialElement = null;
-            foreach(Material m in Materials)
+            foreach(Autodesk.Revit.DB.Material m in Materials)
             {
                 if (m.Name == name)
                 {
@@ -81,8 +81,8 @@ namespace Autodesk.IWExportToRevit
 
             // Material.Create changes the document, so this constructor must run inside an open
             // transaction.
-            _materialId = Material.Create(document, name);
-            if (document.GetElement(_materialId) is Material bridgeMaterial)
+            _materialId = Autodesk.Revit.DB.Material.Create(document, name);
+            if (document.GetElement(_materialId) is Autodesk.Revit.DB.Material bridgeMaterial)
             {
                 bridgeMaterial.Transparency = 0;
                 bridgeMaterial.Color = new Color(red, green, blue);

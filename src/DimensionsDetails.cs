@@ -8,7 +8,7 @@ namespace Autodesk.IWExportToRevit
     /// This is a read-only dialog: the first tab holds the fixed and regular dimensions, and each
     /// further tab holds one slice.
     /// </summary>
-    public class DimensionsDetails : Form
+    public partial class DimensionsDetails : Form
     {
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.GroupBox m_DetailsGroup;

@@ -1888,7 +1888,7 @@ namespace Autodesk.IWExportToRevit
                             // several features is converted once per run.
                             if (!_satGeometries.TryGetValue(acisInfo.Guid, out geometries)) {
                                 geometries = new ShapeImporter { InputFormat = ShapeImporterSourceFormat.SAT }.Convert(_document, acisInfo.FileName);
-                                _satGeometries.TryAdd(acisInfo.Guid, geometries);
+                                _satGeometries[acisInfo.Guid] = geometries;
                             }
                             CommitTransaction(Properties.Resources.NoneString, true);
                         } catch (Exception ex) {
@@ -2738,7 +2738,7 @@ namespace Autodesk.IWExportToRevit
                         fileName = Path.ChangeExtension(fileName, ".sat");
                         string content = acisGeometry.PullDataFromSourceRecord(_reader);
                         File.WriteAllText(fileName, content);
-                        _satTempFilenames.TryAdd(dataGuid, fileName);
+                        _satTempFilenames[dataGuid] = fileName;
                     }
                     Transform transform = MatrixtToRevit(acisGeometry.Transform, true);
                     AcisGeometryInfo info = new AcisGeometryInfo(dataGuid, fileName, transform, acisGeometry.Index, acisGeometry.Category);

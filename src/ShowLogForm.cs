@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Autodesk.ADPSDKCSHARPWRAPPER;
 using Autodesk.IWExportToRevit.Properties;
 
 

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using UILanguage = Autodesk.AdpSDKWrapper.UILanguage;
 
 namespace Autodesk.IWExportToRevit
 {

@@ -283,7 +283,8 @@ namespace Autodesk.IWExportToRevit
 
         public RevitMainWindowHandle(IntPtr hwnd)
         {
-            _hwnd = hwnd;
+            // With no handle from the process, the application's main (first open) form is the owner.
+            _hwnd = (hwnd == IntPtr.Zero && System.Windows.Forms.Application.OpenForms.Count > 0) ? System.Windows.Forms.Application.OpenForms[0].Handle : hwnd;
         }
 
         public IntPtr Handle => _hwnd;

@@ -1,0 +1,51 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB.Events): the arguments of the document events the host raises.
+using System;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentOpenedEventArgs : EventArgs
+    {
+        internal DocumentOpenedEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; }
+    }
+
+    public class DocumentClosingEventArgs : EventArgs
+    {
+        internal DocumentClosingEventArgs(Document document)
+        {
+            Document = document;
+            DocumentId = document.DocumentId;
+        }
+
+        public Document Document { get; }
+        public int DocumentId { get; }
+    }
+
+    public class DocumentClosedEventArgs : EventArgs
+    {
+        internal DocumentClosedEventArgs(int documentId)
+        {
+            DocumentId = documentId;
+        }
+
+        public int DocumentId { get; }
+    }
+
+    public class DocumentSavedAsEventArgs : EventArgs
+    {
+        internal DocumentSavedAsEventArgs(Document document, string originalPath, bool isSavingAsCentralFile = false)
+        {
+            Document = document;
+            OriginalPath = originalPath;
+            IsSavingAsCentralFile = isSavingAsCentralFile;
+        }
+
+        public Document Document { get; }
+        public string OriginalPath { get; }
+        public bool IsSavingAsCentralFile { get; }
+    }
+}
