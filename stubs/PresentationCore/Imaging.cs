@@ -1,9 +1,5 @@
 // Stand-in for WPF's PresentationCore (Mono has none): the four imaging members the ribbon code calls; an image keeps only its pixel size.
 using System;
-using System.Reflection;
-
-// The framework's version number, so that builds prefer this assembly to the reference assemblies' PresentationCore.
-[assembly: AssemblyVersion("4.0.0.0")]
 
 namespace System.Windows.Media
 {

@@ -38,7 +38,9 @@ namespace Autodesk.Revit.Host
         {
             _uiControlled = new UIControlledApplication(_controlled);
             _uiApp = new UIApplication(_app);
-            MainForm = new System.Windows.Forms.Form { Text = "Revit stand-in", Width = 480, Height = 160 };
+            // As large as the screen, as Revit's main window usually is: the add-in's dialogs open centred
+            // on it, and a small window near the screen's corner would put them partly off-screen.
+            MainForm = new System.Windows.Forms.Form { Text = "Revit stand-in", StartPosition = FormStartPosition.Manual, Bounds = Screen.PrimaryScreen.WorkingArea };
             MainForm.Controls.Add(_status);
             _app.AdpDataSent += (doc, core) => Console.WriteLine("adp: envelope kept");
             ShowActive();
@@ -75,7 +77,7 @@ namespace Autodesk.Revit.Host
         }
 
         // Revit raises Idling while it waits for the user, never while a command or an Idling handler runs.
-        private void RaiseIdling()
+        internal void RaiseIdling()
         {
             if (_busy || _shutDown)
             {
