@@ -1,0 +1,33 @@
+using System.IO;
+using Autodesk.IWExportToRevit.Properties;
+using Xunit;
+
+namespace Autodesk.IWExportToRevit.Tests
+{
+    public class ExchangeTests
+    {
+        private static string Sample(string folder = "") => Path.Combine("..", "..", "..", "..", "..", "examples", folder, "Overpass.imx");
+
+        [Fact]
+        public void FingerprintIsReadFromTheExchangeFile()
+        {
+            Assert.Equal("dfb7f75a-64ea-4f7a-becf-e01336cde640", App.GetFingerPrintId(Sample()));
+            Assert.Equal("da8468ff-2ab2-4840-a927-5c40b6d9bb94", App.GetFingerPrintId(Sample("update")));
+        }
+
+        [Fact]
+        public void ImportRefusesAnExchangeOfVersion215OrLower()
+        {
+            using (Host host = new Host())
+            {
+                File.WriteAllText(Path.Combine(host.Folder, "shared.txt"), "");
+                string imx = host.CopySample();
+                File.WriteAllText(imx, File.ReadAllText(imx).Replace("Version=\"2.25\"", "Version=\"2.15\""));
+                host.AnswerFileDialog(imx);
+                string printed = host.Run("sharedparams " + Path.Combine(host.Folder, "shared.txt"), "open " + Path.Combine(host.Folder, "old.rvt"), "press ImportIMX", "elements");
+                Assert.Contains("taskdialog text: " + Resources.FailedToImportIMXMessage.Split('\n')[0].TrimEnd('\r'), printed);
+                Assert.DoesNotContain("DirectShape", printed);
+            }
+        }
+    }
+}
