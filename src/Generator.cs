@@ -3759,9 +3759,8 @@ namespace Autodesk.IWExportToRevit
                 _updateDetails.Clear();
                 FailProcessor.Instance().UnregisterFailProcessor(true);
                 try {
-                    // The stored link becomes the parent folder path with ".imx" appended, not the
-                    // file that was read.
-                    imxFileName = Directory.GetParent(imxFileName).FullName + ".imx";
+                    // The stored link is the file that was read, as after an import (the watcher
+                    // is found again through it).
                     string linkPath = "";
                     bool isLinked = DesktopConnectorHelper.GetIMXLinkPathForStorage(imxFileName, ref linkPath);
                     if (!isLinked) {
