@@ -343,6 +343,8 @@ namespace Autodesk.IWExportToRevit
                if (WindowState == FormWindowState.Minimized)
                   WindowState = FormWindowState.Normal;
 
+               // Manual, so the saved place is kept: Mono applies CenterParent after Load.
+               StartPosition = FormStartPosition.Manual;
                Location = windowState.Location;
                Size = windowState.Size;
             }
