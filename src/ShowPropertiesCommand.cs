@@ -46,7 +46,8 @@ namespace Autodesk.IWExportToRevit
                 return null;
 
             var entity = ds.GetEntity(createSchema);
-            if (entity == null)
+            // A shape without stored data gets an entity with no schema, not null.
+            if (entity == null || entity.Schema == null)
                 return null;
 
             var guidField = createSchema.GetField(Generator.IW_GUID_STR);
