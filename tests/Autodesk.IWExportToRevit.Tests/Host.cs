@@ -127,8 +127,15 @@ namespace Autodesk.IWExportToRevit.Tests
         private void AnswerOpenDialog()
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != _session.MainForm && f.Visible && f.Modal);
-            if (dialog == null || _answers.Count == 0)
+            if (dialog == null)
             {
+                return;
+            }
+            if (_answers.Count == 0)
+            {
+                // Unasked for: closed, so that a test fails instead of waiting for ever.
+                DialogsAnswered.Add("unexpected: " + dialog.Text);
+                dialog.Close();
                 return;
             }
             if (_answers.Peek()(dialog))
