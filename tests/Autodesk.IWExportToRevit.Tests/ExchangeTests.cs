@@ -6,7 +6,7 @@ namespace Autodesk.IWExportToRevit.Tests
 {
     public class ExchangeTests
     {
-        private static string Sample(string folder = "") => Path.Combine("..", "..", "..", "..", "..", "examples", folder, "Overpass.imx");
+        private static string Sample(string folder = "") => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", folder, "Overpass.imx");
 
         [Fact]
         public void FingerprintIsReadFromTheExchangeFile()

@@ -18,6 +18,8 @@ namespace Autodesk.IWExportToRevit.Tests
                 Assert.Contains("category: OST_BridgeDecks", elements);
                 Assert.Contains("category: OST_BridgeGirders", elements);
                 Assert.Contains("IW_GUID: 876bb6ba-d39a-432e-9d8b-1a9b3370143d_road-main-street", elements);
+                // The deck is lofted from its profiles into one solid; the road mesh falls back to a mesh.
+                Assert.Matches(@"category: OST_BridgeDecks \(Bridge Decks\)\n.*name: .*\n.*geometry: 1\n.*geometry 0: Solid \(loft", elements);
                 Assert.Contains("geometry 0: Mesh", elements);
                 // 10 m of deck width, in feet.
                 Assert.Matches(@"parameter \[Deck\] Width: 32\.808", elements);
