@@ -1,12 +1,9 @@
 // Stand-in for WPF's PresentationCore (Mono has none): the four imaging members the ribbon code calls; an image keeps only its pixel size.
-using System;
 
 namespace System.Windows.Media
 {
     public abstract class ImageSource
     {
-        public abstract double Width { get; }
-        public abstract double Height { get; }
     }
 }
 
@@ -22,8 +19,6 @@ namespace System.Windows.Media.Imaging
 
         public int PixelWidth { get; }
         public int PixelHeight { get; }
-        public override double Width => PixelWidth;
-        public override double Height => PixelHeight;
     }
 
     public class BitmapSizeOptions

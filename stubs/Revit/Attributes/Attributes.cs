@@ -12,10 +12,7 @@ namespace Autodesk.Revit.Attributes
     {
         public TransactionAttribute(TransactionMode mode)
         {
-            Mode = mode;
         }
-
-        public TransactionMode Mode { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -23,9 +20,6 @@ namespace Autodesk.Revit.Attributes
     {
         public JournalingAttribute(JournalingMode mode)
         {
-            Mode = mode;
         }
-
-        public JournalingMode Mode { get; }
     }
 }

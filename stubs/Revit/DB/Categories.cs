@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB): built-in categories and a document's category table.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,13 +67,12 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
         private readonly Document _document;
 
-        internal Category(Document document, BuiltInCategory builtInCategory, string name, CategoryType type, Category parent)
+        internal Category(Document document, BuiltInCategory builtInCategory, string name, CategoryType type)
         {
             _document = document;
             BuiltInCategory = builtInCategory;
             Name = name;
             CategoryType = type;
-            Parent = parent;
             Id = new ElementId(builtInCategory);
         }
 
@@ -82,7 +80,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
-        internal Category Parent { get; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
         // Model categories have a projection and a cut style; they are elements of the document, made on first use.
@@ -94,7 +91,7 @@ namespace Autodesk.Revit.DB
             }
             if (!_styles.TryGetValue(type, out GraphicsStyle style) || style.IsDeleted)
             {
-                style = _document.AddElement(new GraphicsStyle { Name = Name, GraphicStyleType = type, GraphicsStyleCategory = this });
+                style = _document.AddElement(new GraphicsStyle { Name = Name });
                 _styles[type] = style;
             }
             return style;
@@ -150,7 +147,7 @@ namespace Autodesk.Revit.DB
             foreach ((BuiltInCategory bic, string name, CategoryType type, BuiltInCategory parentId) in s_table)
             {
                 _all.TryGetValue(parentId, out Category parent);
-                Category c = new Category(document, bic, name, type, parent);
+                Category c = new Category(document, bic, name, type);
                 _all[bic] = c;
                 if (parent == null)
                 {
@@ -193,7 +190,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _byName.Values.GetEnumerator();
     }
 
-    public class CategorySet : IEnumerable
+    public class CategorySet
     {
         private readonly List<Category> _categories = new List<Category>();
 
@@ -208,7 +205,5 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Contains(Category category) => category != null && _categories.Any(c => c.Id == category.Id);
-
-        public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 }

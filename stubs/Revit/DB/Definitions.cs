@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
                 }
                 else if (f[0] == "PARAM" && f.Length >= 6 && byId.TryGetValue(f[5], out DefinitionGroup group))
                 {
-                    group.Definitions.Add(new ExternalDefinition(f[2], new ForgeTypeId("spec:" + f[3].ToLowerInvariant()), Guid.Parse(f[1]), group)
+                    group.Definitions.Add(new ExternalDefinition(f[2], new ForgeTypeId("spec:" + f[3].ToLowerInvariant()), Guid.Parse(f[1]))
                     {
                         Visible = Field(f, 6) != "0",
                         Description = Field(f, 7),
@@ -56,6 +56,9 @@ namespace Autodesk.Revit.DB
         }
 
         private static string Field(string[] fields, int index) => index < fields.Length ? fields[index] : "";
+
+        // A name fits in a field of the file.
+        internal static bool IsValidName(string name) => !string.IsNullOrEmpty(name) && name.IndexOfAny(new[] { '\t', '\r', '\n' }) < 0;
 
         internal void Save()
         {
@@ -102,7 +105,7 @@ namespace Autodesk.Revit.DB
 
         public DefinitionGroup Create(string name)
         {
-            if (string.IsNullOrEmpty(name) || name.IndexOfAny(new[] { '\t', '\r', '\n' }) >= 0 || this[name] != null)
+            if (!DefinitionFile.IsValidName(name) || this[name] != null)
             {
                 throw new ArgumentException("The group name is empty, invalid or already in use.", nameof(name));
             }
@@ -120,7 +123,7 @@ namespace Autodesk.Revit.DB
         internal DefinitionGroup(DefinitionFile file, string name)
         {
             Name = name;
-            Definitions = new Definitions(file, this);
+            Definitions = new Definitions(file);
         }
 
         public string Name { get; }
@@ -130,13 +133,11 @@ namespace Autodesk.Revit.DB
     public class Definitions : IEnumerable<Definition>
     {
         private readonly DefinitionFile _file;
-        private readonly DefinitionGroup _group;
         private readonly List<Definition> _definitions = new List<Definition>();
 
-        internal Definitions(DefinitionFile file, DefinitionGroup group)
+        internal Definitions(DefinitionFile file)
         {
             _file = file;
-            _group = group;
         }
 
         public Definition this[string name] => _definitions.FirstOrDefault(d => d.Name == name);
@@ -150,12 +151,12 @@ namespace Autodesk.Revit.DB
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             Guid guid = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
-            if (string.IsNullOrEmpty(options.Name) || options.Name.IndexOfAny(new[] { '\t', '\r', '\n' }) >= 0 || this[options.Name] != null
+            if (!DefinitionFile.IsValidName(options.Name) || this[options.Name] != null
                 || _file.Groups.SelectMany(g => g.Definitions).Any(d => d.SharedGuid == guid))
             {
                 throw new ArgumentException("The definition name is invalid or in use, or the GUID is in use.", nameof(options));
             }
-            ExternalDefinition definition = new ExternalDefinition(options.Name, options.Type, guid, _group)
+            ExternalDefinition definition = new ExternalDefinition(options.Name, options.Type, guid)
             {
                 Visible = options.Visible,
                 Description = options.Description ?? "",
@@ -173,13 +174,11 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, DefinitionGroup ownerGroup) : base(name, spec, guid)
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name, spec, guid)
         {
-            OwnerGroup = ownerGroup;
         }
 
         public Guid GUID => SharedGuid;
-        internal DefinitionGroup OwnerGroup { get; }
         internal bool Visible { get; set; }
         internal string Description { get; set; }
         internal bool UserModifiable { get; set; }

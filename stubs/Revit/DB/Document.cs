@@ -43,7 +43,6 @@ namespace Autodesk.Revit.DB
         public SiteLocation SiteLocation { get; }
         internal int DocumentId { get; }
         internal Transaction OpenTransaction { get; set; }
-        internal bool IsClosed { get; set; }
 
         internal IEnumerable<Element> Elements => _elements.Values;
 
@@ -122,12 +121,8 @@ namespace Autodesk.Revit.DB
 
         public ModelPath GetWorksharingCentralModelPath() => null;
 
-        // Closing only marks the document; the host drops it (and raises the events for project documents).
-        public bool Close(bool saveModified)
-        {
-            IsClosed = true;
-            return true;
-        }
+        // The host drops a closed document (and raises the events for project documents).
+        public bool Close(bool saveModified) => true;
 
         public void Save()
         {
@@ -144,18 +139,13 @@ namespace Autodesk.Revit.DB
         public Categories Categories { get; }
     }
 
+    // Documents here are never workshared, so there is no central model path.
     public class ModelPath
     {
-        internal ModelPath(string path)
-        {
-            Path = path;
-        }
-
-        internal string Path { get; }
     }
 
     public static class ModelPathUtils
     {
-        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => throw new NotSupportedException();
     }
 }

@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
         public Category Category { get; internal set; }
         public bool Pinned { get; set; }
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-        public string UniqueId { get; internal set; } = Guid.NewGuid().ToString();
+        public string UniqueId { get; } = Guid.NewGuid().ToString();
         internal bool IsDeleted { get; set; }
 
         public ParameterSet Parameters => new ParameterSet(AllParameters());
@@ -86,8 +86,7 @@ namespace Autodesk.Revit.DB
             {
                 return null;
             }
-            return AllParameters().FirstOrDefault(p => p.Definition == definition
-                || (definition.SharedGuid != Guid.Empty && p.Definition.SharedGuid == definition.SharedGuid));
+            return AllParameters().FirstOrDefault(p => p.Definition.Is(definition));
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
@@ -133,7 +132,6 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element
     {
-        public virtual ElementType Duplicate(string name) => throw new NotSupportedException("This type cannot be duplicated.");
     }
 
     public class Level : Element
@@ -147,28 +145,19 @@ namespace Autodesk.Revit.DB
 
     public class GraphicsStyle : Element
     {
-        internal GraphicsStyleType GraphicStyleType { get; set; }
-        internal Category GraphicsStyleCategory { get; set; }
     }
 
     public class Color
     {
         public Color(byte red, byte green, byte blue)
         {
-            Red = red;
-            Green = green;
-            Blue = blue;
         }
-
-        internal byte Red { get; }
-        internal byte Green { get; }
-        internal byte Blue { get; }
     }
 
     public class Material : Element
     {
         public int Transparency { get; set; }
-        public Color Color { get; set; } = new Color(127, 127, 127);
+        public Color Color { get; set; }
 
         public static ElementId Create(Document document, string name)
         {

@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB
 
         private static string Normalize(string wkt) => string.Concat(wkt.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).ToUpperInvariant();
 
-        public override ElementType Duplicate(string name)
+        public ElementType Duplicate(string name)
         {
             SiteLocation copy = new SiteLocation
             {

@@ -35,7 +35,8 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType => SpecTypeId.StorageOf(Definition.GetDataType());
         public bool IsShared => Definition.SharedGuid != Guid.Empty;
-        public bool IsReadOnly { get; internal set; }
+        // No parameter made here is read-only.
+        public bool IsReadOnly => false;
         public bool HasValue => _value != null;
         public Guid GUID => IsShared ? Definition.SharedGuid : throw new InvalidOperationException("The parameter is not a shared parameter.");
 
@@ -51,14 +52,7 @@ namespace Autodesk.Revit.DB
 
         public bool ClearValue() => SetRaw(null);
 
-        private bool SetValue(StorageType type, object value)
-        {
-            if (IsReadOnly)
-            {
-                throw new InvalidOperationException("The parameter is read-only.");
-            }
-            return type == StorageType && SetRaw(value);
-        }
+        private bool SetValue(StorageType type, object value) => type == StorageType && SetRaw(value);
 
         private bool SetRaw(object value)
         {
@@ -120,6 +114,9 @@ namespace Autodesk.Revit.DB
 
         public ForgeTypeId GetDataType() => _spec;
         public ForgeTypeId GetGroupTypeId() => Group;
+
+        // The same definition, or one of the same shared parameter.
+        internal bool Is(Definition other) => other == this || (other.SharedGuid != Guid.Empty && other.SharedGuid == SharedGuid);
     }
 
     public class InternalDefinition : Definition
@@ -132,7 +129,6 @@ namespace Autodesk.Revit.DB
 
         internal BuiltInParameter BuiltInParameter { get; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-        internal bool Visible { get; set; } = true;
     }
 
     public class SharedParameterElement : Element
@@ -155,7 +151,7 @@ namespace Autodesk.Revit.DB
             SharedParameterElement e = Lookup(document, definition.GUID);
             if (e == null)
             {
-                InternalDefinition d = new InternalDefinition(definition.Name, definition.GetDataType(), definition.GUID) { Visible = definition.Visible };
+                InternalDefinition d = new InternalDefinition(definition.Name, definition.GetDataType(), definition.GUID);
                 e = document.AddElement(new SharedParameterElement { Name = definition.Name, _definition = d, _hideWhenNoValue = definition.HideWhenNoValue });
                 d.Id = e.Id;
             }
@@ -202,14 +198,11 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<Entry> Entries => _entries;
 
-        private Entry Find(Definition definition) => _entries.FirstOrDefault(e => e.Definition == definition
-            || (definition.SharedGuid != Guid.Empty && e.Definition.SharedGuid == definition.SharedGuid));
-
-        public bool Contains(Definition definition) => Find(definition) != null;
+        private Entry Find(Definition definition) => _entries.FirstOrDefault(e => e.Definition.Is(definition));
 
         public bool Insert(Definition definition, Binding binding) => Insert(definition, binding, GroupTypeId.General);
 
-        // A definition already bound keeps its binding (ReInsert replaces it).
+        // A definition already bound keeps its binding.
         public bool Insert(Definition definition, Binding binding, ForgeTypeId groupTypeId)
         {
             if (Find(definition) != null)
@@ -224,14 +217,6 @@ namespace Autodesk.Revit.DB
             _entries.Add(entry);
             _document.LogUndo(() => _entries.Remove(entry));
             return true;
-        }
-
-        public bool ReInsert(Definition definition, Binding binding) => ReInsert(definition, binding, GroupTypeId.General);
-
-        public bool ReInsert(Definition definition, Binding binding, ForgeTypeId groupTypeId)
-        {
-            Remove(definition);
-            return Insert(definition, binding, groupTypeId);
         }
 
         public bool Remove(Definition definition)

@@ -1,7 +1,6 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB): transactions with undo, transaction groups and failure processing.
+// Stand-in for the Revit API (Autodesk.Revit.DB): transactions with undo, transaction groups and failure handling (nothing here posts failures).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -22,7 +21,6 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private string _name;
         private FailureHandlingOptions _options = new FailureHandlingOptions();
-        internal readonly List<FailureMessageAccessor> Failures = new List<FailureMessageAccessor>();
 
         public Transaction(Document document) : this(document, "")
         {
@@ -49,17 +47,11 @@ namespace Autodesk.Revit.DB
             return Status = TransactionStatus.Started;
         }
 
-        // Posted failures go to the preprocessor; errors it leaves roll the transaction back.
+        // No failures are posted, so the preprocessor is never called.
         public TransactionStatus Commit()
         {
             CheckStarted();
-            FailureProcessingResult result = FailureProcessingResult.Continue;
-            if (Failures.Count > 0 && _options.Preprocessor != null)
-            {
-                result = _options.Preprocessor.PreprocessFailures(new FailuresAccessor(Failures));
-            }
-            bool rollBack = result == FailureProcessingResult.ProceedWithRollBack || Failures.Any(f => f.GetSeverity() != FailureSeverity.Warning);
-            return End(rollBack);
+            return End(false);
         }
 
         public TransactionStatus RollBack()
@@ -106,10 +98,8 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name)
         {
             _document = document ?? throw new ArgumentNullException(nameof(document));
-            Name = name;
         }
 
-        internal string Name { get; }
         internal TransactionStatus Status { get; private set; }
 
         public TransactionStatus Start()
@@ -138,13 +128,7 @@ namespace Autodesk.Revit.DB
 
     public class FailureHandlingOptions
     {
-        internal IFailuresPreprocessor Preprocessor { get; private set; }
-
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor)
-        {
-            Preprocessor = preprocessor;
-            return this;
-        }
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => this;
     }
 
     public interface IFailuresPreprocessor
@@ -168,79 +152,28 @@ namespace Autodesk.Revit.DB
         DocumentCorruption
     }
 
-    public class FailureDefinitionId : IEquatable<FailureDefinitionId>
+    public class FailureDefinitionId
     {
-        public FailureDefinitionId(Guid guid)
-        {
-            Guid = guid;
-        }
-
-        public Guid Guid { get; }
-
-        public bool Equals(FailureDefinitionId other) => !(other is null) && other.Guid == Guid;
-        public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
-        public override int GetHashCode() => Guid.GetHashCode();
-
-        public static bool operator ==(FailureDefinitionId a, FailureDefinitionId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(FailureDefinitionId a, FailureDefinitionId b) => !(a == b);
     }
 
     public static class BuiltInFailures
     {
         public static class AlignmentFailures
         {
-            public static FailureDefinitionId AlignmentCheckStationLabels { get; } = new FailureDefinitionId(new Guid("5e1c2a4b-93f0-4d6e-8a2b-3c9d0f7e6a11"));
+            public static FailureDefinitionId AlignmentCheckStationLabels => throw new NotSupportedException();
         }
-
-        // Posted by the stand-in when it cannot do what was asked (for example a geometry operation that fails).
-        internal static FailureDefinitionId GeneralFailure { get; } = new FailureDefinitionId(new Guid("0b7f3e52-8c41-4a9d-b6e0-2d5a7c1f9e34"));
     }
 
     public class FailureMessageAccessor
     {
-        private readonly FailureDefinitionId _id;
-        private readonly FailureSeverity _severity;
-        private readonly string _text;
-
-        internal FailureMessageAccessor(FailureDefinitionId id, FailureSeverity severity, string text)
-        {
-            _id = id;
-            _severity = severity;
-            _text = text;
-        }
-
-        public FailureDefinitionId GetFailureDefinitionId() => _id;
-        public FailureSeverity GetSeverity() => _severity;
-        public string GetDescriptionText() => _text;
+        public FailureDefinitionId GetFailureDefinitionId() => throw new NotSupportedException();
+        public FailureSeverity GetSeverity() => throw new NotSupportedException();
+        public string GetDescriptionText() => throw new NotSupportedException();
     }
 
     public class FailuresAccessor
     {
-        private readonly List<FailureMessageAccessor> _failures;
-
-        internal FailuresAccessor(List<FailureMessageAccessor> failures)
-        {
-            _failures = failures;
-        }
-
-        public IList<FailureMessageAccessor> GetFailureMessages() => _failures.ToList();
-
-        // Only warnings can be deleted; errors stay and roll the transaction back.
-        public void DeleteWarning(FailureMessageAccessor failure)
-        {
-            if (failure.GetSeverity() == FailureSeverity.Warning)
-            {
-                _failures.Remove(failure);
-            }
-        }
-    }
-
-    public partial class Document
-    {
-        // Posts a failure to the open transaction; it is handled when the transaction commits.
-        internal void PostFailure(FailureSeverity severity, string text, FailureDefinitionId id = null)
-        {
-            OpenTransaction?.Failures.Add(new FailureMessageAccessor(id ?? BuiltInFailures.GeneralFailure, severity, text));
-        }
+        public IList<FailureMessageAccessor> GetFailureMessages() => throw new NotSupportedException();
+        public void DeleteWarning(FailureMessageAccessor failure) => throw new NotSupportedException();
     }
 }

@@ -20,8 +20,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
 
-        internal bool IsTemplate { get; set; }
-        public bool CanBePrinted => !IsTemplate;
+        // No view here is a template, so every view can be printed.
+        public bool CanBePrinted => true;
 
         public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
 

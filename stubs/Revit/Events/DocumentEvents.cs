@@ -37,15 +37,15 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentSavedAsEventArgs : EventArgs
     {
-        internal DocumentSavedAsEventArgs(Document document, string originalPath, bool isSavingAsCentralFile = false)
+        internal DocumentSavedAsEventArgs(Document document, string originalPath)
         {
             Document = document;
             OriginalPath = originalPath;
-            IsSavingAsCentralFile = isSavingAsCentralFile;
         }
 
         public Document Document { get; }
         public string OriginalPath { get; }
-        public bool IsSavingAsCentralFile { get; }
+        // Documents here are never workshared.
+        public bool IsSavingAsCentralFile => false;
     }
 }

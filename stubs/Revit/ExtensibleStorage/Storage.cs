@@ -24,8 +24,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Guid GUID { get; }
         internal string SchemaName { get; private set; }
-        internal AccessLevel ReadAccessLevel { get; private set; }
-        internal AccessLevel WriteAccessLevel { get; private set; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -38,8 +36,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
 
-        internal IList<Field> ListFields() => _fields.ToList();
-
         internal static Schema Register(SchemaBuilder builder)
         {
             lock (s_registry)
@@ -48,15 +44,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 {
                     throw new InvalidOperationException("A schema with this GUID already exists.");
                 }
-                Schema schema = new Schema(builder.Guid)
-                {
-                    SchemaName = builder.Name,
-                    ReadAccessLevel = builder.ReadAccess,
-                    WriteAccessLevel = builder.WriteAccess
-                };
+                Schema schema = new Schema(builder.Guid) { SchemaName = builder.Name };
                 foreach (FieldBuilder f in builder.Fields)
                 {
-                    schema._fields.Add(new Field(schema, f.Name, f.KeyType, f.ValueType, f.Documentation));
+                    schema._fields.Add(new Field(schema, f.Name, f.KeyType, f.ValueType));
                 }
                 s_registry[schema.GUID] = schema;
                 return schema;
@@ -75,8 +66,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal Guid Guid { get; }
         internal string Name { get; private set; } = "";
-        internal AccessLevel ReadAccess { get; private set; }
-        internal AccessLevel WriteAccess { get; private set; }
 
         public SchemaBuilder SetSchemaName(string name)
         {
@@ -84,17 +73,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return this;
         }
 
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level)
-        {
-            ReadAccess = level;
-            return this;
-        }
+        // Access levels are not enforced here.
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
 
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level)
-        {
-            WriteAccess = level;
-            return this;
-        }
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
 
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => AddField(fieldName, null, fieldType);
 
@@ -126,31 +108,24 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal string Name { get; }
         internal Type KeyType { get; }
         internal Type ValueType { get; }
-        internal string Documentation { get; private set; } = "";
 
-        public FieldBuilder SetDocumentation(string documentation)
-        {
-            Documentation = documentation;
-            return this;
-        }
+        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public class Field
     {
-        internal Field(Schema schema, string name, Type keyType, Type valueType, string documentation)
+        internal Field(Schema schema, string name, Type keyType, Type valueType)
         {
             Schema = schema;
             FieldName = name;
             KeyType = keyType;
             ValueType = valueType;
-            Documentation = documentation;
         }
 
         internal Schema Schema { get; }
         internal string FieldName { get; }
         internal Type KeyType { get; }
         internal Type ValueType { get; }
-        internal string Documentation { get; }
 
         // The type Get and Set take: the value type, or IDictionary<key, value> for a map field.
         internal Type AccessType => KeyType == null ? ValueType : typeof(IDictionary<,>).MakeGenericType(KeyType, ValueType);

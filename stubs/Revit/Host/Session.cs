@@ -169,7 +169,6 @@ namespace Autodesk.Revit.Host
                     File.WriteAllText(fullPath, Marker + Environment.NewLine);
                 }
             }
-            doc.IsClosed = false;
             Activate(new UIDocument(doc));
             Console.WriteLine("document opened: " + fullPath);
             Guard("DocumentOpened", () => _controlled.RaiseDocumentOpened(_app, new DocumentOpenedEventArgs(doc)));
@@ -202,7 +201,6 @@ namespace Autodesk.Revit.Host
             Document doc = uiDoc.Document;
             Guard("DocumentClosing", () => _controlled.RaiseDocumentClosing(_app, new DocumentClosingEventArgs(doc)));
             _open.Remove(uiDoc);
-            doc.IsClosed = true;
             _uiApp.ActiveUIDocument = _open.LastOrDefault();
             ShowActive();
             Console.WriteLine("document closed: " + (doc.PathName.Length == 0 ? "(unsaved)" : doc.PathName));

@@ -10,12 +10,7 @@ namespace Autodesk.Revit.UI
     {
         public ContextualHelp(ContextualHelpType type, string helpPath)
         {
-            HelpType = type;
-            HelpPath = helpPath;
         }
-
-        public ContextualHelpType HelpType { get; }
-        public string HelpPath { get; }
     }
 
     public class PushButtonData
@@ -56,11 +51,9 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
         public ImageSource LargeImage { get; set; }
-        internal ContextualHelp ContextualHelp { get; private set; }
 
         public void SetContextualHelp(ContextualHelp help)
         {
-            ContextualHelp = help;
         }
     }
 

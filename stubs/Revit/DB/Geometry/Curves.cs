@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"Line {_start} - {_end}";
     }
 
-    public class CurveLoop : IEnumerable<Curve>
+    public class CurveLoop
     {
         private readonly List<Curve> _curves = new List<Curve>();
 
@@ -100,19 +100,12 @@ namespace Autodesk.Revit.DB
         }
 
         internal CurveLoop Transformed(Transform transform) => Create(_curves.Select(c => (Curve)c.Transformed(transform)).ToList());
-
-        public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CurveArray : IEnumerable
+    // Its curves would only be read by the family-editing calls, which are not supported here.
+    public class CurveArray
     {
-        private readonly List<Curve> _curves = new List<Curve>();
-
-        public void Append(Curve curve) => _curves.Add(curve);
-
-        public IEnumerator GetEnumerator() => _curves.GetEnumerator();
+        public void Append(Curve curve) { }
     }
 
     public class CurveArrArray : IEnumerable

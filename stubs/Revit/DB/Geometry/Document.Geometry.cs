@@ -38,11 +38,7 @@ namespace Autodesk.Revit.DB
                 throw new ArgumentException("The family is not loaded in this project.", nameof(family));
             }
             Document familyDocument = new Document(Application, "", true);
-            familyDocument.OwnerFamily = familyDocument.AddElement(new Family
-            {
-                Name = family.Name, TypeNames = family.TypeNames, Definitions = family.Definitions, IsAdaptive = family.IsAdaptive, BuiltInCategory = family.BuiltInCategory
-            });
-            familyDocument.OwnerFamily.CopyValuesFrom(family);
+            familyDocument.OwnerFamily = familyDocument.AddElement(family.Copy());
             return familyDocument;
         }
 

@@ -83,11 +83,9 @@ namespace Autodesk.Revit.DB
         public SolidOptions(ElementId materialId, ElementId graphicsStyleId)
         {
             MaterialId = materialId;
-            GraphicsStyleId = graphicsStyleId;
         }
 
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
+        public ElementId MaterialId { get; }
     }
 
     public static class GeometryCreationUtilities
