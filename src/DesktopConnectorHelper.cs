@@ -76,7 +76,7 @@ namespace Autodesk.IWExportToRevit
             if (IsFileInWorkspace(imxPath))
             {
                 foreach (string extension in new[] { ".imx", ".json", ".zip" })
-                    Connector.Release(Path.ChangeExtension(imxPath, extension));
+                    FileClosedWithinRunningProcess(Path.ChangeExtension(imxPath, extension));
             }
         }
     }
