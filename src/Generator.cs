@@ -1327,6 +1327,8 @@ namespace Autodesk.IWExportToRevit
                     foreach (KeyValuePair<string, string> parameter in partInstance.Parameters) {
                         PropertyNaming naming;
                         if (!partInstance.ParameterTypes.TryGetValue(parameter.Key, out naming) || !naming.Hidden) {
+                            // A parameter without a type is named by its key.
+                            naming = naming ?? new PropertyNaming { Name = parameter.Key };
                             string keyName = naming.Name;
                             if (_importVersion > 0) {
                                 if (!string.IsNullOrEmpty(naming.Label)) {

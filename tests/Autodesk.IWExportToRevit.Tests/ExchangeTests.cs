@@ -20,11 +20,7 @@ namespace Autodesk.IWExportToRevit.Tests
         {
             using (Host host = new Host())
             {
-                File.WriteAllText(Path.Combine(host.Folder, "shared.txt"), "");
-                string imx = host.CopySample();
-                File.WriteAllText(imx, File.ReadAllText(imx).Replace("Version=\"2.25\"", "Version=\"2.15\""));
-                host.AnswerFileDialog(imx);
-                string printed = host.Run("sharedparams " + Path.Combine(host.Folder, "shared.txt"), "open " + Path.Combine(host.Folder, "old.rvt"), "press ImportIMX", "elements");
+                string printed = host.ImportSample(imx => imx.Replace("Version=\"2.25\"", "Version=\"2.15\""));
                 Assert.Contains("taskdialog text: " + Resources.FailedToImportIMXMessage.Split('\n')[0].TrimEnd('\r'), printed);
                 Assert.DoesNotContain("DirectShape", printed);
             }

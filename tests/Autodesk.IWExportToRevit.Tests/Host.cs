@@ -101,11 +101,15 @@ namespace Autodesk.IWExportToRevit.Tests
             return Path.Combine(Folder, "Overpass.imx");
         }
 
-        /// <summary>Opens a saved project document with a shared parameters file and imports the sample through the ribbon.</summary>
-        public string ImportSample()
+        /// <summary>Opens a saved project document with a shared parameters file and imports the sample (changed by the edit, if any) through the ribbon.</summary>
+        public string ImportSample(Func<string, string> edit = null)
         {
             File.WriteAllText(Path.Combine(Folder, "shared.txt"), "");
             string imx = CopySample();
+            if (edit != null)
+            {
+                File.WriteAllText(imx, edit(File.ReadAllText(imx)));
+            }
             AnswerFileDialog(imx);
             return Run("sharedparams " + Path.Combine(Folder, "shared.txt"), "open " + Path.Combine(Folder, "project.rvt"), "press ImportIMX", "elements");
         }

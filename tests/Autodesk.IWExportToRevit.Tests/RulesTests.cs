@@ -54,6 +54,16 @@ namespace Autodesk.IWExportToRevit.Tests
         }
 
         [Fact]
+        public void AnUntypedPartInstanceParameterIsStoredUnderItsKey()
+        {
+            using (Host host = new Host())
+            {
+                string printed = host.ImportSample(imx => imx.Replace("<Item Key=\"Depth\" Value=\"2\" />", "<Item Key=\"Depth\" Value=\"2\" /><Item Key=\"Haunch\" Value=\"0.2\" />"));
+                Assert.Matches(@"IW_DIMS: \{.*Haunch=0\.2", printed);
+            }
+        }
+
+        [Fact]
         public void FamilyLoaderLoadsAFamilyFileAndRecordsOneItCannotRead()
         {
             using (Host host = new Host())

@@ -107,9 +107,8 @@ namespace Autodesk.Revit.DB
     public static class UnitUtils
     {
         private const double FeetPerMeter = 1 / 0.3048;
-        private const double PoundsPerKilogram = 1 / 0.45359237;
 
-        // Internal units: feet, radians, kelvin, pounds (mass), pound-force, feet per second, pounds per square foot.
+        // Internal units: feet, radians, kelvin, kilograms (mass), seconds; force kg·ft/s², stress kg/(ft·s²), feet per second.
         private static readonly Dictionary<ForgeTypeId, Func<double, double>> s_toInternal = new Dictionary<ForgeTypeId, Func<double, double>>
         {
             { UnitTypeId.General, v => v },
@@ -119,10 +118,10 @@ namespace Autodesk.Revit.DB
             { UnitTypeId.SquareMeters, v => v * FeetPerMeter * FeetPerMeter },
             { UnitTypeId.CubicMeters, v => v * FeetPerMeter * FeetPerMeter * FeetPerMeter },
             { UnitTypeId.Celsius, v => v + 273.15 },
-            { UnitTypeId.Tonnes, v => v * 1000 * PoundsPerKilogram },
-            { UnitTypeId.Kilonewtons, v => v * 1000 / (0.45359237 * 9.80665) },
+            { UnitTypeId.Tonnes, v => v * 1000 },
+            { UnitTypeId.Kilonewtons, v => v * 1000 * FeetPerMeter },
             { UnitTypeId.KilometersPerHour, v => v * 1000 * FeetPerMeter / 3600 },
-            { UnitTypeId.Megapascals, v => v * 1e6 / (0.45359237 * 9.80665) / (FeetPerMeter * FeetPerMeter) }
+            { UnitTypeId.Megapascals, v => v * 1e6 / FeetPerMeter }
         };
 
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId)
