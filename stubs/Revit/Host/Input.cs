@@ -25,6 +25,15 @@ namespace Autodesk.Revit.Host
             reader.Start();
         }
 
+        // A line already typed, or null when none waits.
+        public static string TypedLine()
+        {
+            return s_lines.TryTake(out string line) ? line : null;
+        }
+
+        // True once the input has ended and every line was taken.
+        public static bool Ended => s_lines.IsCompleted;
+
         // The next line, or null at the end of input.
         public static string NextLine()
         {

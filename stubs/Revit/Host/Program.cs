@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Autodesk.Revit.Host
@@ -28,8 +27,8 @@ namespace Autodesk.Revit.Host
             {
                 session.Start(manifests);
                 Input.Start();
-                Thread dispatcher = new Thread(() => Dispatch(session));
-                dispatcher.IsBackground = true;
+                Timer dispatcher = new Timer { Interval = 50 };
+                dispatcher.Tick += (s2, e2) => Dispatch(session, dispatcher);
                 dispatcher.Start();
             };
             mainForm.FormClosing += (s, e) => session.Shutdown();
@@ -37,43 +36,58 @@ namespace Autodesk.Revit.Host
             return 0;
         }
 
-        // Runs each input line as a command on the UI thread, one after another; `wait` keeps the UI
-        // thread free (message loop and Idling run). The end of input quits.
-        private static void Dispatch(Session session)
+        // The end of a `wait`, and how long it was; a command typed while the add-in was busy.
+        private static DateTime s_waitEnd;
+        private static int s_waited = -1;
+        private static string s_held;
+
+        // Runs each input line as a command on the UI thread, one after another, and only while no command
+        // and no Idling work of the add-ins runs (with the windows they open there): a command typed
+        // meanwhile runs after it. A task dialog or the SaveAs prompt takes the next line as its answer.
+        // `wait` keeps the UI thread free (message loop and Idling run) before the next line. The end of
+        // input quits.
+        private static void Dispatch(Session session, Timer dispatcher)
         {
-            string line;
-            while ((line = Input.NextLine()) != null)
+            if (s_waited >= 0)
             {
-                string[] words = line.Trim().Split(new[] { ' ' }, 2);
-                if (words[0] == "wait")
-                {
-                    Console.WriteLine("> " + line.Trim());
-                    int.TryParse(words.Length > 1 ? words[1] : "", out int ms);
-                    Thread.Sleep(ms);
-                    Console.WriteLine("waited: " + ms + " ms");
-                    continue;
-                }
-                if (!RunOnUiThread(session, line) || words[0] == "quit")
+                if (DateTime.Now < s_waitEnd)
                 {
                     return;
                 }
+                Console.WriteLine("waited: " + s_waited + " ms");
+                s_waited = -1;
             }
-            Console.WriteLine("end of input");
-            RunOnUiThread(session, "quit");
-        }
-
-        // False once the main window is gone.
-        private static bool RunOnUiThread(Session session, string line)
-        {
-            try
+            string line = s_held ?? Input.TypedLine();
+            s_held = null;
+            if (line == null)
             {
-                session.MainForm.Invoke((Action)(() => session.Run(line)));
-                return true;
+                if (Input.Ended && !session.Busy)
+                {
+                    dispatcher.Stop();
+                    Console.WriteLine("end of input");
+                    session.Run("quit");
+                }
+                return;
             }
-            catch (Exception e) when (e is InvalidOperationException || e is ObjectDisposedException)
+            string[] words = line.Trim().Split(new[] { ' ' }, 2);
+            if (words[0] == "wait")
             {
-                return false;
+                Console.WriteLine("> " + line.Trim());
+                int.TryParse(words.Length > 1 ? words[1] : "", out s_waited);
+                s_waited = Math.Max(s_waited, 0);
+                s_waitEnd = DateTime.Now.AddMilliseconds(s_waited);
+                return;
             }
+            if (session.Busy)
+            {
+                s_held = line;
+                return;
+            }
+            if (words[0] == "quit")
+            {
+                dispatcher.Stop();
+            }
+            session.Run(line);
         }
     }
 }

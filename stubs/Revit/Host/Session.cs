@@ -46,6 +46,9 @@ namespace Autodesk.Revit.Host
             ShowActive();
         }
 
+        // True while a command or the add-ins' Idling work runs.
+        public bool Busy => _busy;
+
         // The main window: the first open form, the owner of the add-ins' dialogs.
         public System.Windows.Forms.Form MainForm { get; }
 
