@@ -38,16 +38,4 @@ namespace Autodesk.IWExportToRevit
             return doc != null && !doc.IsFamilyDocument;
         }
     }
-
-    /// <summary>
-    /// Civil properties needs a document with a selection; any selected element will do.
-    /// </summary>
-    public class FeaturePropertiesAccessibilityCheck : Autodesk.Revit.UI.IExternalCommandAvailability
-    {
-        public bool IsCommandAvailable(UIApplication uiApp, CategorySet catSet)
-        {
-            UIDocument uiDoc = uiApp.ActiveUIDocument;
-            return uiDoc?.Document != null && uiDoc.Selection.GetElementIds().Count > 0;
-        }
-    }
 }

@@ -206,7 +206,7 @@ namespace Autodesk.IWExportToRevit
             PropertyDefinitions customDefinition = GetCustomPropertyDefinitions();
             // Writes only when there are components, something changed and a shared parameters
             // path is known. Nothing is written for an empty set.
-            if (customDefinition.Components.Count > 0 && CustomContentChanged && CurrentSharedPropertiesFilePath != null)
+            if (customDefinition.Components.Count > 0 && CustomContentChanged && !string.IsNullOrEmpty(CurrentSharedPropertiesFilePath))
             {
                 string fileName = Path.Combine(Path.GetDirectoryName(CurrentSharedPropertiesFilePath), CustomPropertyDefinitionsJSON);
                 if (ImportImxCommand.SaveToFileStream<PropertyDefinitions>(fileName, customDefinition))
@@ -239,7 +239,7 @@ namespace Autodesk.IWExportToRevit
             // we do not have key - let's create ourselves one!
             isNew = true;
             currGuid = customDefinition.AddNewDefinition(componentIdentifier, keyName, partInstId);
-            CustomContentChanged = !string.IsNullOrEmpty(currGuid);
+            CustomContentChanged |= !string.IsNullOrEmpty(currGuid);
             return currGuid;
         }
 
@@ -399,7 +399,7 @@ namespace Autodesk.IWExportToRevit
                 System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                     Properties.Resources.feature_properties_32.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
-            showProperties.AvailabilityClassName = "Autodesk.IWExportToRevit.FeaturePropertiesAccessibilityCheck";
+            showProperties.AvailabilityClassName = "Autodesk.IWExportToRevit.CommandAvailability";
         }
 
         /// <summary>

@@ -292,8 +292,6 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         private static void SetElementDimensions(DirectShape srcElem, DirectShape destElem)
         {
-            bool bCreateEntity = false;
-
             Schema updateSchema = GetSchema(true);
             Schema createSchema = GetSchema(false);
 
@@ -311,10 +309,9 @@ namespace Autodesk.IWExportToRevit
                 return;
 
             // A newly created shape returns an entity with no schema; a fresh entity is then built
-            // and only attached at the end.
+            // and attached at the end.
             if (null == dstEntity.Schema)
             {
-                bCreateEntity = true;
                 dstEntity = new Entity(createSchema);
             }
 
@@ -445,11 +442,9 @@ namespace Autodesk.IWExportToRevit
                 dstEntity.Set<IDictionary<string, string>>(dstField7, dims);
             }
 
-            // Update the destination element, but only if entity has been created
-            if (bCreateEntity)
-            {
-                destElem.SetEntity(dstEntity);
-            }
+            // Update the destination element; the entity read from it is a copy, so an existing
+            // one is written back too
+            destElem.SetEntity(dstEntity);
         }
 
         /// <summary>

@@ -17,12 +17,12 @@ namespace Autodesk.IWExportToRevit
         {
             bool bRet = false;
 
-            Document doc = uiApp.ActiveUIDocument.Document;
-            Selection selection = uiApp.ActiveUIDocument.Selection;
+            Document doc = uiApp.ActiveUIDocument?.Document;
+            Selection selection = uiApp.ActiveUIDocument?.Selection;
 
             // If some elements are selected, the command IW_RetrieveInfo is available
 
-            if (0 != selection.GetElementIds().Count)
+            if (null != selection && 0 != selection.GetElementIds().Count)
                 bRet = true;
 
             // Any selected element, not just direct shapes, makes the command available.

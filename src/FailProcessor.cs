@@ -63,7 +63,8 @@ namespace Autodesk.IWExportToRevit
         }
 
         /// <summary>
-        /// Each logged message is removed from the accessor so the transaction goes on. The logged
+        /// Each logged warning is deleted and each logged failure with a resolution is resolved, so the
+        /// transaction goes on; one without a resolution is left to the host. The logged
         /// severity is one step above the host's: Warning becomes INFORMATION, Error becomes
         /// WARNING, and DocumentCorruption becomes ERROR.
         /// </summary>
@@ -97,14 +98,16 @@ namespace Autodesk.IWExportToRevit
                             _gReactor.SetHasFailures(true);
                             _gReactor.MessageGenerated(new MessageMessage(MessageMessage.MsgSeverity.WARNING,
                                 failureMessageAccessor.GetDescriptionText()));
-                            failuresAccessor.DeleteWarning(failureMessageAccessor);
+                            if (failureMessageAccessor.HasResolutions())
+                                failuresAccessor.ResolveFailure(failureMessageAccessor);
                             continue;
 
                         case FailureSeverity.DocumentCorruption:
                             _gReactor.SetHasFailures(true);
                             _gReactor.MessageGenerated(new MessageMessage(MessageMessage.MsgSeverity.ERROR,
                                 failureMessageAccessor.GetDescriptionText()));
-                            failuresAccessor.DeleteWarning(failureMessageAccessor);
+                            if (failureMessageAccessor.HasResolutions())
+                                failuresAccessor.ResolveFailure(failureMessageAccessor);
                             continue;
 
                         default:

@@ -1554,7 +1554,7 @@ namespace Autodesk.IWExportToRevit
                 return;
             }
             if (dataType == SpecTypeId.Moment) {
-                doubleValue = UnitUtils.ConvertToInternalUnits(doubleValue, UnitTypeId.Kilonewtons);
+                doubleValue = UnitUtils.ConvertToInternalUnits(doubleValue, UnitTypeId.KilonewtonMeters);
                 parameter.Set(doubleValue);
                 return;
             }
@@ -1755,9 +1755,9 @@ namespace Autodesk.IWExportToRevit
                             Transform undoRotationZ = Transform.CreateRotation(new XYZ(0.0, 0.0, 1.0), -previousAngleZ);
                             Transform undoRotationY = Transform.CreateRotation(new XYZ(0.0, 1.0, 0.0), -previousAngleY);
                             Transform undoRotationX = Transform.CreateRotation(new XYZ(1.0, 0.0, 0.0), -previousAngleX);
-                            // Composed right to left: move to the origin, undo Z, then Y, then X,
-                            // then translate to the new origin.
-                            Transform reset = Transform.CreateTranslation(origin) * undoRotationX * undoRotationY * undoRotationZ * toOrigin;
+                            // Composed right to left: move to the origin, undo Z, then Y, then X;
+                            // the placement below translates to the new origin.
+                            Transform reset = undoRotationX * undoRotationY * undoRotationZ * toOrigin;
                             AdaptiveComponentInstanceUtils.MoveAdaptiveComponentInstance(instance, reset, true);
                         } else {
                             // Rotations are undone in reverse of the order they are applied (X, Y,
@@ -2378,14 +2378,14 @@ namespace Autodesk.IWExportToRevit
                         if (projectionStyle != null) {
                             for (int i = 0; i < element.Extrusions.Count; i++) {
                                 if (partName == element.Extrusions[i].AssemblyPartName && (i >= partStatuses.Count || !partStatuses[i])) {
-                                    result = ExtrudeDirectLoft(element, i, geometries, partStatuses, _document, projectionStyle.Id, material);
+                                    result &= ExtrudeDirectLoft(element, i, geometries, partStatuses, _document, projectionStyle.Id, material);
                                 }
                             }
                             GraphicsStyle cutStyle = directShape.Category.GetGraphicsStyle(GraphicsStyleType.Cut);
                             if (cutStyle == null) {
                                 cutStyle = directShape.Category.GetGraphicsStyle(GraphicsStyleType.Projection);
                             }
-                            result = SkewDirectLoft(element, geometries, _document, cutStyle != null ? cutStyle.Id : null, material);
+                            result &= SkewDirectLoft(element, geometries, _document, cutStyle != null ? cutStyle.Id : null, material);
                             // If the combined shape is rejected, each geometry is appended on its
                             // own, so one bad piece does not lose the rest.
                             try {
@@ -3679,140 +3679,140 @@ namespace Autodesk.IWExportToRevit
                     App.ShowMessageDialog(Properties.Resources.FailedToImportIMXTitle, ex.ToString(), TaskDialogCommonButtons.None);
                     return false;
                 }
-            }
 
-            _reader = new IMXReader(imxFileName);
-            CultureInfo culture = CultureInfo.CreateSpecificCulture("en-US");
-            NumberStyles style = NumberStyles.Number;
-            if (!double.TryParse(_reader.ImxVersion(), style, culture, out _imxVersion) || _imxVersion <= IMX_MAX_VERSION_NOT_ALLOWED) {
-                _reader = null;
-                App.ShowMessageDialog(Properties.Resources.FailedToApplyUpdateTitle, Properties.Resources.FailedToApplyUpdateMessage, TaskDialogCommonButtons.None);
-                return false;
-            }
-
-            List<Structure> bridges;
-            List<Structure> tunnels;
-            List<Road> roads;
-            List<Feature> genericObjects;
-            List<LinearDecoration> decorations;
-            try {
-                bridges = _reader.ReadBridges();
-                tunnels = _reader.ReadTunnels();
-                FilterTunnelSegmentsWithNoGeometry(ref tunnels);
-                roads = _reader.ReadRoads();
-                genericObjects = _reader.ReadGenericObjects();
-                decorations = _reader.ReadLinearDecorations();
-            } catch {
-                _reader = null;
-                App.ShowMessageDialog(Properties.Resources.FailedToImportIMXTitle, Properties.Resources.FailedToImportIMXMessage, TaskDialogCommonButtons.None);
-                return false;
-            }
-
-            using (new TransactionGroupCommiter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
-                string logFileName = Path.Combine(Directory.GetParent(imxFileName).FullName, Path.GetFileNameWithoutExtension(imxFileName) + "-log.json");
-                SetCallback(FailProcessor.Instance().RegisterFailProcessor(logFileName));
-                // Properties are created first, so parameter definitions exist when elements are
-                // matched and filled.
-                GenerateProperties(bridges);
-                GenerateProperties(tunnels);
-                GenerateProperties(genericObjects);
-                GenerateProperties(decorations);
-                foreach (Structure bridge in bridges) {
-                    foreach (Feature component in bridge.Components) {
-                        CollectUpdateElementDetails(component);
-                    }
+                _reader = new IMXReader(imxFileName);
+                CultureInfo culture = CultureInfo.CreateSpecificCulture("en-US");
+                NumberStyles style = NumberStyles.Number;
+                if (!double.TryParse(_reader.ImxVersion(), style, culture, out _imxVersion) || _imxVersion <= IMX_MAX_VERSION_NOT_ALLOWED) {
+                    _reader = null;
+                    App.ShowMessageDialog(Properties.Resources.FailedToApplyUpdateTitle, Properties.Resources.FailedToApplyUpdateMessage, TaskDialogCommonButtons.None);
+                    return false;
                 }
-                foreach (Structure tunnel in tunnels) {
-                    foreach (Feature component in tunnel.Components) {
-                        CollectUpdateElementDetails(component);
-                    }
+
+                List<Structure> bridges;
+                List<Structure> tunnels;
+                List<Road> roads;
+                List<Feature> genericObjects;
+                List<LinearDecoration> decorations;
+                try {
+                    bridges = _reader.ReadBridges();
+                    tunnels = _reader.ReadTunnels();
+                    FilterTunnelSegmentsWithNoGeometry(ref tunnels);
+                    roads = _reader.ReadRoads();
+                    genericObjects = _reader.ReadGenericObjects();
+                    decorations = _reader.ReadLinearDecorations();
+                } catch {
+                    _reader = null;
+                    App.ShowMessageDialog(Properties.Resources.FailedToImportIMXTitle, Properties.Resources.FailedToImportIMXMessage, TaskDialogCommonButtons.None);
+                    return false;
                 }
-                // Road ids follow the mesh keys used when generating roads, with the ACIS index
-                // appended when a body's guid equals the mesh name.
-                foreach (Feature road in roads) {
-                    foreach (Mesh mesh in _reader.ReadOptimizedMeshes(road.ObjIds, true)) {
-                        string id = road.Guid + "_" + mesh.Key;
-                        foreach (AcisGeometry acisGeometry in road.AcisGeometries) {
-                            if (mesh.Name == acisGeometry.Guid) {
-                                id = id + "_" + acisGeometry.Index.ToString();
-                                break;
+
+                using (new TransactionGroupCommiter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
+                    string logFileName = Path.Combine(Directory.GetParent(imxFileName).FullName, Path.GetFileNameWithoutExtension(imxFileName) + "-log.json");
+                    SetCallback(FailProcessor.Instance().RegisterFailProcessor(logFileName));
+                    // Properties are created first, so parameter definitions exist when elements are
+                    // matched and filled.
+                    GenerateProperties(bridges);
+                    GenerateProperties(tunnels);
+                    GenerateProperties(genericObjects);
+                    GenerateProperties(decorations);
+                    foreach (Structure bridge in bridges) {
+                        foreach (Feature component in bridge.Components) {
+                            CollectUpdateElementDetails(component);
+                        }
+                    }
+                    foreach (Structure tunnel in tunnels) {
+                        foreach (Feature component in tunnel.Components) {
+                            CollectUpdateElementDetails(component);
+                        }
+                    }
+                    // Road ids follow the mesh keys used when generating roads, with the ACIS index
+                    // appended when a body's guid equals the mesh name.
+                    foreach (Feature road in roads) {
+                        foreach (Mesh mesh in _reader.ReadOptimizedMeshes(road.ObjIds, true)) {
+                            string id = road.Guid + "_" + mesh.Key;
+                            foreach (AcisGeometry acisGeometry in road.AcisGeometries) {
+                                if (mesh.Name == acisGeometry.Guid) {
+                                    id = id + "_" + acisGeometry.Index.ToString();
+                                    break;
+                                }
+                            }
+                            AddUpdateElementInfo(BuiltInCategory.OST_GenericModel, road.ComponentTypeName, id, FeatureInstanceType.Inventor, "", "");
+                        }
+                    }
+                    if (genericObjects.Count != 0) {
+                        foreach (Feature genericObject in genericObjects) {
+                            CollectUpdateElementDetails(genericObject);
+                        }
+                    }
+                    if (decorations.Count != 0) {
+                        foreach (Feature decoration in decorations) {
+                            CollectUpdateElementDetails(decoration);
+                        }
+                    }
+                    // Removal must come before generation. It records which family instances to reuse,
+                    // and it removes elements of features no longer in the file.
+                    RemoveDeletedFeatures();
+                    GenerateFeatures(bridges, tunnels, roads, genericObjects, decorations);
+                    // Back to create mode with empty update lists, so a later run on this object does
+                    // not reuse them.
+                    _isUpdate = false;
+                    _updateDetails.Clear();
+                    FailProcessor.Instance().UnregisterFailProcessor(true);
+                    try {
+                        // The stored link is the file that was read, as after an import (the watcher
+                        // is found again through it).
+                        string linkPath = "";
+                        bool isLinked = DesktopConnectorHelper.GetIMXLinkPathForStorage(imxFileName, ref linkPath);
+                        if (!isLinked) {
+                            linkPath = imxFileName;
+                        }
+                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LinkValueName, linkPath);
+                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.ImportVersion, _importVersion.ToString());
+                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.StructureIds, string.Join(",", _structureIds));
+                        if (_updateReq.UpdateInfo != null) {
+                            UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LastImportId, _updateReq.UpdateInfo.Updateid);
+                        } else {
+                            UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LastImportId, "");
+                        }
+                        if (_updateReq.CreateInfo != null) {
+                            UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.OriginalImportId, _updateReq.CreateInfo.Updateid);
+                        }
+                        var settings = new Newtonsoft.Json.JsonSerializerSettings();
+                        settings.Formatting = Newtonsoft.Json.Formatting.Indented;
+                        settings.TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto;
+                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.PropertyMapping, Newtonsoft.Json.JsonConvert.SerializeObject(_handler.PropertyMappingContent, settings));
+                        Element info = _document.ProjectInformation;
+                        if (info != null) {
+                            Parameter catMapping = info.LookupParameter(App.CategoryMapping);
+                            // The category mapping is written only when the project has none yet, so
+                            // mappings already stored in the project are kept.
+                            if (catMapping == null || !catMapping.HasValue) {
+                                UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.CategoryMapping, Newtonsoft.Json.JsonConvert.SerializeObject(_categoryMapper.CategoryKeyValues(), settings));
                             }
                         }
-                        AddUpdateElementInfo(BuiltInCategory.OST_GenericModel, road.ComponentTypeName, id, FeatureInstanceType.Inventor, "", "");
-                    }
-                }
-                if (genericObjects.Count != 0) {
-                    foreach (Feature genericObject in genericObjects) {
-                        CollectUpdateElementDetails(genericObject);
-                    }
-                }
-                if (decorations.Count != 0) {
-                    foreach (Feature decoration in decorations) {
-                        CollectUpdateElementDetails(decoration);
-                    }
-                }
-                // Removal must come before generation. It records which family instances to reuse,
-                // and it removes elements of features no longer in the file.
-                RemoveDeletedFeatures();
-                GenerateFeatures(bridges, tunnels, roads, genericObjects, decorations);
-                // Back to create mode with empty update lists, so a later run on this object does
-                // not reuse them.
-                _isUpdate = false;
-                _updateDetails.Clear();
-                FailProcessor.Instance().UnregisterFailProcessor(true);
-                try {
-                    // The stored link is the file that was read, as after an import (the watcher
-                    // is found again through it).
-                    string linkPath = "";
-                    bool isLinked = DesktopConnectorHelper.GetIMXLinkPathForStorage(imxFileName, ref linkPath);
-                    if (!isLinked) {
-                        linkPath = imxFileName;
-                    }
-                    UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LinkValueName, linkPath);
-                    UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.ImportVersion, _importVersion.ToString());
-                    UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.StructureIds, string.Join(",", _structureIds));
-                    if (_updateReq.UpdateInfo != null) {
-                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LastImportId, _updateReq.UpdateInfo.Updateid);
-                    } else {
-                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.LastImportId, "");
-                    }
-                    if (_updateReq.CreateInfo != null) {
-                        UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.OriginalImportId, _updateReq.CreateInfo.Updateid);
-                    }
-                    var settings = new Newtonsoft.Json.JsonSerializerSettings();
-                    settings.Formatting = Newtonsoft.Json.Formatting.Indented;
-                    settings.TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto;
-                    UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.PropertyMapping, Newtonsoft.Json.JsonConvert.SerializeObject(_handler.PropertyMappingContent, settings));
-                    Element info = _document.ProjectInformation;
-                    if (info != null) {
-                        Parameter catMapping = info.LookupParameter(App.CategoryMapping);
-                        // The category mapping is written only when the project has none yet, so
-                        // mappings already stored in the project are kept.
-                        if (catMapping == null || !catMapping.HasValue) {
-                            UpdateHandlerInfo.CreateAndSetSystemProperty(_document, App.CategoryMapping, Newtonsoft.Json.JsonConvert.SerializeObject(_categoryMapper.CategoryKeyValues(), settings));
+                        if (isLinked) {
+                            DesktopConnectorHelper.CloseIMXFiles(imxFileName);
                         }
-                    }
-                    if (isLinked) {
-                        DesktopConnectorHelper.CloseIMXFiles(imxFileName);
-                    }
-                    Directory.Delete(_satTempDirectory, true);
-                    // Shared parameters no longer used by any imported property are unbound from
-                    // the project.
-                    HashSet<string> unusedProperties = _handler.GetUnusedProperties();
-                    if (unusedProperties.Count != 0) {
-                        BindingMap bindings = _document.ParameterBindings;
-                        using (new GeneratorTransactionCommitter(this, Properties.Resources.RemoveUnusedProperties)) {
-                            foreach (string propertyGuid in unusedProperties) {
-                                SharedParameterElement sharedParameter = SharedParameterElement.Lookup(_document, new Guid(propertyGuid));
-                                if (sharedParameter != null) {
-                                    bindings.Remove(sharedParameter.GetDefinition());
+                        Directory.Delete(_satTempDirectory, true);
+                        // Shared parameters no longer used by any imported property are unbound from
+                        // the project.
+                        HashSet<string> unusedProperties = _handler.GetUnusedProperties();
+                        if (unusedProperties.Count != 0) {
+                            BindingMap bindings = _document.ParameterBindings;
+                            using (new GeneratorTransactionCommitter(this, Properties.Resources.RemoveUnusedProperties)) {
+                                foreach (string propertyGuid in unusedProperties) {
+                                    SharedParameterElement sharedParameter = SharedParameterElement.Lookup(_document, new Guid(propertyGuid));
+                                    if (sharedParameter != null) {
+                                        bindings.Remove(sharedParameter.GetDefinition());
+                                    }
                                 }
                             }
                         }
+                        App.SaveCustomPropertyDefinitions();
+                    } catch (Exception ex) {
+                        App.ShowMessageDialog(Properties.Resources.FailedToImportIMXTitle, ex.ToString(), TaskDialogCommonButtons.None);
                     }
-                    App.SaveCustomPropertyDefinitions();
-                } catch (Exception ex) {
-                    App.ShowMessageDialog(Properties.Resources.FailedToImportIMXTitle, ex.ToString(), TaskDialogCommonButtons.None);
                 }
             }
             _reader = null;

@@ -30,12 +30,13 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         protected override void OnResize(System.EventArgs e)
         {
+            base.OnResize(e);
             this.Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            using (Graphics g = e.Graphics)
+            Graphics g = e.Graphics;
             using (SolidBrush br = new SolidBrush(BarColor))
             {
                 // Maximum must be above zero, as it is the divisor. Example: width 300, value 25,

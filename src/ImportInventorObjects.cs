@@ -310,6 +310,8 @@ namespace Autodesk.IWExportToRevit
                     UpdateInfo.Path = newImxPath;
                 }
 
+                // The update paths are rebuilt under the new create folder.
+                Destination = CreateInfo.Path;
                 FixUpdatePaths();
 
                 SaveActiveContent(jsonFileName);

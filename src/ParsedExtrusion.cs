@@ -187,10 +187,12 @@ namespace Autodesk.IWExportToRevit
                                     v2 = v2.Normalize();
 
                                     // A sharp turn at any point marks profile j - 1 as a crease
-                                    // and stops the scan; lofting is split there.
+                                    // and stops the scan; lofting is split there. Profiles j - 1
+                                    // and j both have positions here, so theirs are the last two
+                                    // loops.
                                     if (v1Norm.DotProduct(v2) < _loftSmoothingTolerance)
                                     {
-                                        circumferenceSmooth[j - 1] = false;
+                                        circumferenceSmooth[circumferenceSmooth.Count - 2] = false;
                                         break;
                                     }
                                 }

@@ -14,11 +14,7 @@ namespace Autodesk.IWExportToRevit
 
 	public class RevitCategoryOverrides
 	{
-		/// <summary>
-		/// Mapping has no initializer, so Add throws NullReferenceException until a list is
-		/// assigned here or by deserialization.
-		/// </summary>
-		public List<RevitCategoryOverride> Mapping { get; set; }
+		public List<RevitCategoryOverride> Mapping { get; set; } = new List<RevitCategoryOverride>();
 
 		/// <summary>
 		/// Duplicate keys are appended, not replaced.

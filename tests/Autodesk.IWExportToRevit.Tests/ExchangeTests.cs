@@ -25,5 +25,19 @@ namespace Autodesk.IWExportToRevit.Tests
                 Assert.DoesNotContain("DirectShape", printed);
             }
         }
+
+        [Fact]
+        public void AnOldStatusFileMovedWithItsExchangeIsRewrittenForItsNewFolder()
+        {
+            using (Host host = new Host())
+            {
+                // Version 0 (no version), written in a folder that is gone: updates sit in folders beside the created file.
+                host.ImportSample(editStatus: json => json.Replace("\"Version\": 2.0,", "").Replace("\"Path\": \"Overpass.imx\"", "\"Path\": \"/gone/Overpass.imx\"")
+                    .Replace("\"Updates\": [", "\"Updates\": [ { \"Update\": true, \"Path\": \"/gone/upd1/Overpass.imx\" }, { \"Update\": true, \"Path\": \"/gone/upd2/Overpass.imx\" },"));
+                string status = File.ReadAllText(Path.Combine(host.Folder, "Overpass.json"));
+                Assert.Contains("\"Path\": \"" + Path.Combine(host.Folder, "upd1", "Overpass.imx") + "\"", status);
+                Assert.DoesNotContain("/gone", status);
+            }
+        }
     }
 }

@@ -101,14 +101,18 @@ namespace Autodesk.IWExportToRevit.Tests
             return Path.Combine(Folder, "Overpass.imx");
         }
 
-        /// <summary>Opens a saved project document with a shared parameters file and imports the sample (changed by the edit, if any) through the ribbon.</summary>
-        public string ImportSample(Func<string, string> edit = null)
+        /// <summary>Opens a saved project document with a shared parameters file and imports the sample (its .imx and .json changed by the edits, if any) through the ribbon.</summary>
+        public string ImportSample(Func<string, string> edit = null, Func<string, string> editStatus = null)
         {
             File.WriteAllText(Path.Combine(Folder, "shared.txt"), "");
             string imx = CopySample();
             if (edit != null)
             {
                 File.WriteAllText(imx, edit(File.ReadAllText(imx)));
+            }
+            if (editStatus != null)
+            {
+                File.WriteAllText(Path.ChangeExtension(imx, ".json"), editStatus(File.ReadAllText(Path.ChangeExtension(imx, ".json"))));
             }
             AnswerFileDialog(imx);
             return Run("sharedparams " + Path.Combine(Folder, "shared.txt"), "open " + Path.Combine(Folder, "project.rvt"), "press ImportIMX", "elements");

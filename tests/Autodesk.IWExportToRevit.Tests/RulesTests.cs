@@ -54,12 +54,15 @@ namespace Autodesk.IWExportToRevit.Tests
         }
 
         [Fact]
-        public void AnUntypedPartInstanceParameterIsStoredUnderItsKey()
+        public void PartInstanceParametersAreStoredUnderTheirKeyAndSetInTheirUnit()
         {
             using (Host host = new Host())
             {
-                string printed = host.ImportSample(imx => imx.Replace("<Item Key=\"Depth\" Value=\"2\" />", "<Item Key=\"Depth\" Value=\"2\" /><Item Key=\"Haunch\" Value=\"0.2\" />"));
+                string printed = host.ImportSample(imx => imx.Replace("<Item Key=\"Depth\" Value=\"2\" />", "<Item Key=\"Depth\" Value=\"2\" /><Item Key=\"Haunch\" Value=\"0.2\" />")
+                    .Replace("Name=\"Depth\" Label=\"Depth\" CategoryLabel=\"Section\" Type=\"Length\"", "Name=\"Depth\" Label=\"Depth\" CategoryLabel=\"Section\" Type=\"Moment\""));
                 Assert.Matches(@"IW_DIMS: \{.*Haunch=0\.2", printed);
+                // 2 kN·m in kg·ft²/s².
+                Assert.Matches(@"parameter \[Section\] Depth: 21527\.8", printed);
             }
         }
 

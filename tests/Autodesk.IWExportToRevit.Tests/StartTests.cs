@@ -32,7 +32,7 @@ namespace Autodesk.IWExportToRevit.Tests
                 { "ImportIMX", "ImportImxCommand", "ImportImxAccessibilityCheck" },
                 { "RefreshUpdates", "ImportCheckForUpdatesCommand", "ImportCheckForUpdatesCheck" },
                 { "CategoryMapping", "CategorySettingsCommand", "CategorySettingsAccessibilityCheck" },
-                { "InfraWorksProperties", "ShowPropertiesCommand", "FeaturePropertiesAccessibilityCheck" },
+                { "InfraWorksProperties", "ShowPropertiesCommand", "CommandAvailability" },
             };
             for (int i = 0; i < buttons.GetLength(0); i++)
             {
@@ -49,6 +49,7 @@ namespace Autodesk.IWExportToRevit.Tests
             using (Host host = new Host())
             {
                 string none = host.Run("ribbon");
+                Assert.DoesNotContain("availability error", none);
                 foreach (string button in new[] { "ImportIMX", "RefreshUpdates", "CategoryMapping", "InfraWorksProperties" })
                 {
                     Assert.Contains("button " + button + " available: no", none);

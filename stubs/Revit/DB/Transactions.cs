@@ -169,11 +169,13 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => throw new NotSupportedException();
         public FailureSeverity GetSeverity() => throw new NotSupportedException();
         public string GetDescriptionText() => throw new NotSupportedException();
+        public bool HasResolutions() => throw new NotSupportedException();
     }
 
     public class FailuresAccessor
     {
         public IList<FailureMessageAccessor> GetFailureMessages() => throw new NotSupportedException();
         public void DeleteWarning(FailureMessageAccessor failure) => throw new NotSupportedException();
+        public void ResolveFailure(FailureMessageAccessor failure) => throw new NotSupportedException();
     }
 }

@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Degrees { get; } = new ForgeTypeId("unit:degrees");
         public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("unit:squareMeters");
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("unit:meters");
-        public static ForgeTypeId Kilonewtons { get; } = new ForgeTypeId("unit:kilonewtons");
+        public static ForgeTypeId KilonewtonMeters { get; } = new ForgeTypeId("unit:kilonewtonMeters");
         public static ForgeTypeId KilometersPerHour { get; } = new ForgeTypeId("unit:kilometersPerHour");
         public static ForgeTypeId Megapascals { get; } = new ForgeTypeId("unit:megapascals");
         public static ForgeTypeId Celsius { get; } = new ForgeTypeId("unit:celsius");
@@ -108,7 +108,7 @@ namespace Autodesk.Revit.DB
     {
         private const double FeetPerMeter = 1 / 0.3048;
 
-        // Internal units: feet, radians, kelvin, kilograms (mass), seconds; force kg·ft/s², stress kg/(ft·s²), feet per second.
+        // Internal units: feet, radians, kelvin, kilograms (mass), seconds; moment kg·ft²/s², stress kg/(ft·s²), feet per second.
         private static readonly Dictionary<ForgeTypeId, Func<double, double>> s_toInternal = new Dictionary<ForgeTypeId, Func<double, double>>
         {
             { UnitTypeId.General, v => v },
@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
             { UnitTypeId.CubicMeters, v => v * FeetPerMeter * FeetPerMeter * FeetPerMeter },
             { UnitTypeId.Celsius, v => v + 273.15 },
             { UnitTypeId.Tonnes, v => v * 1000 },
-            { UnitTypeId.Kilonewtons, v => v * 1000 * FeetPerMeter },
+            { UnitTypeId.KilonewtonMeters, v => v * 1000 * FeetPerMeter * FeetPerMeter },
             { UnitTypeId.KilometersPerHour, v => v * 1000 * FeetPerMeter / 3600 },
             { UnitTypeId.Megapascals, v => v * 1e6 / FeetPerMeter }
         };
