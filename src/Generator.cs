@@ -523,9 +523,9 @@ namespace Autodesk.IWExportToRevit
 
             int roadCount = 0;
             // Alignments are skipped on host version 2021.0 and for files up to version 2.21.
-            var noAlignSupported = _document.Application.SubVersionNumber != REVIT_NO_ALIGNMENTSUPORT_VER;
+            var hostSupportsAlignments = _document.Application.SubVersionNumber != REVIT_NO_ALIGNMENTSUPORT_VER;
             // Alignment support requires IMX 2.22 or later
-            bool noAlignSupportedFile = _imxVersion > IMX_MAX_VERSION_ALIG_NOT_ALLOWED;
+            bool fileSupportsAlignments = _imxVersion > IMX_MAX_VERSION_ALIG_NOT_ALLOWED;
             foreach (var road in roads) {
                 roadCount += 1;
                 string  name = road.AlignmentName;
@@ -538,7 +538,7 @@ namespace Autodesk.IWExportToRevit
                 using (new GeneratorTransactionCommitter(this, string.Format(Properties.Resources.CreateRoad, name))) {
 
                     var alignmentGuid = road.AlignmentGuid;
-                    if (noAlignSupported && noAlignSupportedFile && !String.IsNullOrEmpty(road.Alignment3dJson) && !String.IsNullOrEmpty(alignmentGuid)) {
+                    if (hostSupportsAlignments && fileSupportsAlignments && !String.IsNullOrEmpty(road.Alignment3dJson) && !String.IsNullOrEmpty(alignmentGuid)) {
                         try {
                             // Note the data in the IMX Alignment is in terms of distance along alignment
                             double aminus = 0.0;
@@ -643,7 +643,7 @@ namespace Autodesk.IWExportToRevit
         /// comparer. Untyped or hidden parameters are left out, and when two names clash the first
         /// wins.
         /// </summary>
-        private SortedList<string, PropertyNaming> GenerateSortedPropertyListed(Dictionary<string, string> parameters, Dictionary<string, PropertyNaming> parametersType)
+        private SortedList<string, PropertyNaming> GenerateSortedPropertyList(Dictionary<string, string> parameters, Dictionary<string, PropertyNaming> parametersType)
         {
             var propertyList = new SortedList<string, PropertyNaming>();
             foreach (var paramItem in parameters) {
@@ -744,7 +744,7 @@ namespace Autodesk.IWExportToRevit
                 if (!skipDynamic) {
                     if (element.PartInstances != null && element.PartInstances.Count > 0) {
                         var partInstance = element.PartInstances[0];
-                        var sortedList = GenerateSortedPropertyListed(partInstance.Parameters, partInstance.ParameterTypes);                    
+                        var sortedList = GenerateSortedPropertyList(partInstance.Parameters, partInstance.ParameterTypes);                    
                         foreach (var itemPair in sortedList) {
                             _handler.GetOrCreateProperty(element.ComponentTypeName, category,
                                 ConvertToPropertyNaming(itemPair.Key, itemPair.Value.Name, itemPair.Value.Type), partInstance.PartSizeGUID,
@@ -757,7 +757,7 @@ namespace Autodesk.IWExportToRevit
                         if (deck.Segments.Count > 0) {
                             var segment = deck.Segments[0] as Segment;
                             if (segment != null && segment.Slices.Count > 0) {
-                                var sortedList = GenerateSortedPropertyListed(segment.Slices[0].Parameters, segment.ParameterTypes);
+                                var sortedList = GenerateSortedPropertyList(segment.Slices[0].Parameters, segment.ParameterTypes);
                                 foreach (var itemPair in sortedList) {
                                     _handler.GetOrCreateProperty(element.ComponentTypeName, category,
                                         ConvertToPropertyNaming(itemPair.Key, itemPair.Value.Name, itemPair.Value.Type), "",
@@ -769,7 +769,7 @@ namespace Autodesk.IWExportToRevit
                         var girder = element as Girder;
                         if (girder != null) {
                             if (girder.Slices.Count > 0) {
-                                var sortedList = GenerateSortedPropertyListed(girder.Slices[0].Parameters, girder.ParameterTypes);
+                                var sortedList = GenerateSortedPropertyList(girder.Slices[0].Parameters, girder.ParameterTypes);
                                 foreach (var itemPair in sortedList) {
                                     _handler.GetOrCreateProperty(element.ComponentTypeName, category,
                                         ConvertToPropertyNaming(itemPair.Key, itemPair.Value.Name, itemPair.Value.Type), "",
@@ -780,7 +780,7 @@ namespace Autodesk.IWExportToRevit
                             var tunnelSegm = element as TunnelSegment;
                             if (tunnelSegm != null) {
                                 if (tunnelSegm.Slices.Count > 0) {
-                                    var sortedList = GenerateSortedPropertyListed(tunnelSegm.Slices[0].Parameters, tunnelSegm.ParameterTypes);
+                                    var sortedList = GenerateSortedPropertyList(tunnelSegm.Slices[0].Parameters, tunnelSegm.ParameterTypes);
                                     foreach (var itemPair in sortedList) {
                                         _handler.GetOrCreateProperty(element.ComponentTypeName, category,
                                             ConvertToPropertyNaming(itemPair.Key, itemPair.Value.Name, itemPair.Value.Type), "",
@@ -850,7 +850,7 @@ namespace Autodesk.IWExportToRevit
                     foreach (var part in partSizes) {
                         // With a CacheName the match is by CacheName, otherwise by PartSizeGUID;
                         // the first match wins.
-                        if (partInstance.CacheName.Count() > 0) {
+                        if (partInstance.CacheName.Length > 0) {
                             if (partInstance.CacheName == part.PartSizeGUID) {
                                 partDefinition = part;
                             }
@@ -999,7 +999,7 @@ namespace Autodesk.IWExportToRevit
             try {
                 bool generated = false;
                 if (IWMesh.Transform != null) {
-                    Transform transform = MatrixtToRevit(IWMesh.Transform, true);
+                    Transform transform = MatrixToRevit(IWMesh.Transform, true);
                     generated = GenerateFromSat(feature, transform, IWMesh.Key);
                 }
                 if (generated) {
@@ -1097,10 +1097,10 @@ namespace Autodesk.IWExportToRevit
             // The matrix is combined only for single-point paths; longer paths get the translation
             // only.
             if (partInstance.Path.Count == 1 && partInstance.Transform != null) {
-                Transform instanceTransform = MatrixtToRevit(partInstance.Transform, false);
+                Transform instanceTransform = MatrixToRevit(partInstance.Transform, false);
                 transform = transform.Multiply(instanceTransform);
             }
-            if (GenerateFromFromFamily(element, partInstance.Transform, partInstance)) {
+            if (GenerateFromFamily(element, partInstance.Transform, partInstance)) {
                 return true;
             }
             if (GenerateFromSat(element, transform, partInstance.Key)) {
@@ -1108,7 +1108,7 @@ namespace Autodesk.IWExportToRevit
             }
             double rotationAngle = 0.0;
             if (partInstance.Path.Count == 1 && partInstance.Transform != null) {
-                MatrixtToPointOrient(partInstance.Transform, partInstance.Path[0], ref origin, ref rotationAngle);
+                MatrixToPointOrient(partInstance.Transform, partInstance.Path[0], ref origin, ref rotationAngle);
             }
             if (GenerateFromReferencedFamily(element, partInstance, origin, rotationAngle)) {
                 return true;
@@ -1628,9 +1628,9 @@ namespace Autodesk.IWExportToRevit
         /// Sets writable parameters whose names match part instance parameters. Element-id and none
         /// storage are skipped, and a value that fails to set is ignored.
         /// </summary>
-        private void UpdateElementPropertyValues(Element feature, PartInstance partInstance)
+        private void UpdateElementPropertyValues(Element element, PartInstance partInstance)
         {
-            ParameterSetIterator iterator = feature.Parameters.ForwardIterator();
+            ParameterSetIterator iterator = element.Parameters.ForwardIterator();
             iterator.Reset();
             while (iterator.MoveNext()) {
                 Parameter parameter = iterator.Current as Parameter;
@@ -1639,7 +1639,7 @@ namespace Autodesk.IWExportToRevit
                     string value;
                     if (partInstance.Parameters.TryGetValue(definition.Name, out value) && value != null) {
                         try {
-                            SetPropertyDefValue(feature, definition, value);
+                            SetPropertyDefValue(element, definition, value);
                         } catch {
                         }
                     }
@@ -1683,7 +1683,7 @@ namespace Autodesk.IWExportToRevit
         /// existing .rfa with a type named PartSizeName. It returns false when the first reference
         /// is not of type "rfa" or the path has no point.
         /// </summary>
-        protected bool GenerateFromFromFamily(Feature element, Matrix tf, PartInstance partInstance)
+        protected bool GenerateFromFamily(Feature element, Matrix tf, PartInstance partInstance)
         {
             if (!HasRevitFamilyContent(element) || partInstance.Path.Count == 0) {
                 return false;
@@ -1707,7 +1707,7 @@ namespace Autodesk.IWExportToRevit
                     }
                 }
 
-                Document familyDocument = _familyManager.GetDocument();
+                Document document = _familyManager.GetDocument();
                 var transaction = new GeneratorTransaction(this, _activeTransactionName);
                 FamilySymbol symbol = _familyManager.GetFamilySymbol(familyPath, partInstance.PartSizeName, transaction);
                 if (symbol == null) {
@@ -1722,9 +1722,9 @@ namespace Autodesk.IWExportToRevit
                 FamilyInstance instance = UpdateFeatureInstance(element);
                 if (instance == null) {
                     if (AdaptiveComponentFamilyUtils.IsAdaptiveComponentFamily(symbol.Family)) {
-                        instance = AdaptiveComponentInstanceUtils.CreateAdaptiveComponentInstance(familyDocument, symbol);
+                        instance = AdaptiveComponentInstanceUtils.CreateAdaptiveComponentInstance(document, symbol);
                     } else {
-                        instance = familyDocument.Create.NewFamilyInstance(origin, symbol, level, StructuralType.NonStructural);
+                        instance = document.Create.NewFamilyInstance(origin, symbol, level, StructuralType.NonStructural);
                     }
                 } else {
                     instance.Pinned = false;
@@ -1795,7 +1795,7 @@ namespace Autodesk.IWExportToRevit
                         Transform rotationY = Transform.CreateRotation(new XYZ(0.0, 1.0, 0.0), angleY);
                         Transform rotationZ = Transform.CreateRotation(new XYZ(0.0, 0.0, 1.0), angleZ);
                         // Applied as X first, then Y, then Z, then the translation, in the same
-                        // order as MatrixtToRevit.
+                        // order as MatrixToRevit.
                         Transform placement = Transform.CreateTranslation(origin) * rotationZ * rotationY * rotationX;
                         AdaptiveComponentInstanceUtils.MoveAdaptiveComponentInstance(instance, placement, true);
                     } else {
@@ -1843,9 +1843,9 @@ namespace Autodesk.IWExportToRevit
             var replacedIds = new List<ElementId>();
             var replaceStatuses = new List<bool>();
             var replacedKeys = new List<string>();
-            // ErrorCommiter commits the reactor's error transaction however the method exits,
+            // ErrorCommitter commits the reactor's error transaction however the method exits,
             // including the early returns below.
-            using (new ErrorCommiter(this)) {
+            using (new ErrorCommitter(this)) {
                 using (new GeneratorTransactionCommitter(this, Properties.Resources.GenerateDirectShape, true, _activeTransactionName)) {
                     if (DirectShapeLibrary.GetDirectShapeLibrary(_document) == null) {
                         return false;
@@ -2671,7 +2671,7 @@ namespace Autodesk.IWExportToRevit
             try {
                 form = document.FamilyCreate.NewLoftForm(exterior, revitProfiles);
             } catch (Exception ex) {
-                if (logError.Count() > 0) {
+                if (logError.Length > 0) {
                     FireMessageGenerated(new MessageMessage(MessageMessage.MsgSeverity.msg_warn, logError + "; " + ex.Message));
                 }
                 return false;
@@ -2692,7 +2692,7 @@ namespace Autodesk.IWExportToRevit
                 SolidOptions options = new SolidOptions(materialId, graphicsStyleId);
                 loft = GeometryCreationUtilities.CreateLoftGeometry(profileLoops, options);
             } catch (Exception ex) {
-                if (logError.Count() > 0) {
+                if (logError.Length > 0) {
                     FireMessageGenerated(new MessageMessage(MessageMessage.MsgSeverity.msg_error, logError + "; " + ex.Message));
                 }
                 return null;
@@ -2742,7 +2742,7 @@ namespace Autodesk.IWExportToRevit
                         File.WriteAllText(fileName, content);
                         _satTempFilenames[dataGuid] = fileName;
                     }
-                    Transform transform = MatrixtToRevit(acisGeometry.Transform, true);
+                    Transform transform = MatrixToRevit(acisGeometry.Transform, true);
                     AcisGeometryInfo info = new AcisGeometryInfo(dataGuid, fileName, transform, acisGeometry.Index, acisGeometry.Category);
                     infos.Add(info);
                 } catch (Exception ex) {
@@ -2801,9 +2801,9 @@ namespace Autodesk.IWExportToRevit
             return value;
         }
 
-        protected void SetParameter(FamilyInstance feature, string name, double value)
+        protected void SetParameter(FamilyInstance instance, string name, double value)
         {
-            foreach (Parameter parameter in feature.GetParameters(name)) {
+            foreach (Parameter parameter in instance.GetParameters(name)) {
                 parameter.Set(value);
             }
         }
@@ -2892,7 +2892,7 @@ namespace Autodesk.IWExportToRevit
         /// tilt is dropped. The matrix translation is added to inOrigin in file units before
         /// conversion.
         /// </summary>
-        protected void MatrixtToPointOrient(Matrix matrix, Position inOrigin, ref XYZ outOrigin, ref double rotationAngle)
+        protected void MatrixToPointOrient(Matrix matrix, Position inOrigin, ref XYZ outOrigin, ref double rotationAngle)
         {
             Position origin = new Position(0.0, 0.0, 0.0);
             Position xPoint = new Position(1.0, 0.0, 0.0);
@@ -2945,7 +2945,7 @@ namespace Autodesk.IWExportToRevit
         /// scale, then translation. With convertTranslation false the translation stays in raw file
         /// units, without unit scale or the shared transform.
         /// </summary>
-        protected Transform MatrixtToRevit(Matrix matrix, bool convertTranslation)
+        protected Transform MatrixToRevit(Matrix matrix, bool convertTranslation)
         {
             Position origin = new Position(0.0, 0.0, 0.0);
             double angleX = 0.0;
@@ -3051,7 +3051,7 @@ namespace Autodesk.IWExportToRevit
         }
 
         /// <summary>
-        /// Returns the placement stored by GenerateFromFromFamily, or null for elements without
+        /// Returns the placement stored by GenerateFromFamily, or null for elements without
         /// one.
         /// </summary>
         private InstanceLocationDefinition GetLocationDefinition(Element elem)
@@ -3101,8 +3101,8 @@ namespace Autodesk.IWExportToRevit
                 // Normalises older stored ids. A value longer than 36 characters with no
                 // underscore and no hyphen at index 36 gets "_1_" inserted after the GUID, so
                 // "<guid>7" becomes "<guid>_1_7".
-                if (guid.Length > _guidLength && !guid.Contains("_") && guid[36] != '-') {
-                    guid = guid.Substring(0, 36) + "_1_" + guid.Substring(36);
+                if (guid.Length > _guidLength && !guid.Contains("_") && guid[_guidLength] != '-') {
+                    guid = guid.Substring(0, _guidLength) + "_1_" + guid.Substring(_guidLength);
                 } else if (guid.Length == _guidLength) {
                     if (typeName == "ABUTMENTS" || typeName == "PIERS" || typeName == "PIERFOUNDATIONS" || typeName == "GENERIC_CITY_FEATURES") {
                         guid = guid + "_1_0";
@@ -3473,7 +3473,7 @@ namespace Autodesk.IWExportToRevit
                     if (decoration.ParametricReferences.Count == 0) {
                         string name = GetFeatureName(decoration);
                         using (new GeneratorTransactionCommitter(this, "Generate '" + name + "' properties")) {
-                            GenerateProperties((Feature)decoration);
+                            GenerateProperties(decoration);
                         }
                     }
                 }
@@ -3591,7 +3591,7 @@ namespace Autodesk.IWExportToRevit
                     return;
                 }
 
-                using (new TransactionGroupCommiter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
+                using (new TransactionGroupCommitter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
                     string logFileName = Path.Combine(Directory.GetParent(imxFileName).FullName, Path.GetFileNameWithoutExtension(imxFileName) + "-log.json");
                     // The reactor collects failures and messages and writes them to
                     // "<name>-log.json" next to the exchange file.
@@ -3707,7 +3707,7 @@ namespace Autodesk.IWExportToRevit
                     return false;
                 }
 
-                using (new TransactionGroupCommiter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
+                using (new TransactionGroupCommitter(this, _isUpdate ? Properties.Resources.TrUpdateFeatures : Properties.Resources.TrImportFeatures)) {
                     string logFileName = Path.Combine(Directory.GetParent(imxFileName).FullName, Path.GetFileNameWithoutExtension(imxFileName) + "-log.json");
                     SetCallback(FailProcessor.Instance().RegisterFailProcessor(logFileName));
                     // Properties are created first, so parameter definitions exist when elements are
@@ -3961,11 +3961,11 @@ namespace Autodesk.IWExportToRevit
         /// <summary>
         /// Commits the reactor's error transaction on dispose.
         /// </summary>
-        private class ErrorCommiter : IDisposable
+        private class ErrorCommitter : IDisposable
         {
             private Generator m_generator;
 
-            public ErrorCommiter(Generator generator)
+            public ErrorCommitter(Generator generator)
             {
                 m_generator = generator;
             }
@@ -3979,11 +3979,11 @@ namespace Autodesk.IWExportToRevit
         /// <summary>
         /// Opens a transaction group on construction and assimilates it on dispose.
         /// </summary>
-        private class TransactionGroupCommiter : IDisposable
+        private class TransactionGroupCommitter : IDisposable
         {
             private Generator m_parent;
 
-            public TransactionGroupCommiter(Generator parent, string name)
+            public TransactionGroupCommitter(Generator parent, string name)
             {
                 m_parent = parent;
                 m_parent.StartGroupTransaction(name);
