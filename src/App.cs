@@ -67,9 +67,7 @@ namespace Autodesk.IWExportToRevit
                 {
                     Directory.Delete(folder, true);
                 }
-#pragma warning disable CS0168 // The variable 'ex' is declared but never used
-                catch (Exception ex)
-#pragma warning restore CS0168 // The variable 'ex' is declared but never used
+                catch (Exception)
                 {
                     remainingTempFolders.Add(folder);
                 }
@@ -92,11 +90,11 @@ namespace Autodesk.IWExportToRevit
             {
                 try
                 {
-                    RevitAPI.BuiltInCategory categoryType = category.BuiltInCategory;
+                    RevitAPI.BuiltInCategory builtInCategory = category.BuiltInCategory;
 
                     if (RevitAPI.DirectShape.IsValidCategoryId(category.Id, doc) && category.CategoryType == RevitAPI.CategoryType.Model)
                     {
-                        DumpedCategory cat = new DumpedCategory(categoryType.ToString(), category.Name);
+                        DumpedCategory cat = new DumpedCategory(builtInCategory.ToString(), category.Name);
                         names.Add(category.Name);
                         
 
@@ -105,11 +103,11 @@ namespace Autodesk.IWExportToRevit
                         {
                             foreach (RevitAPI.Category subCat in subCategories)
                             {
-                                RevitAPI.BuiltInCategory subCategoryType = subCat.BuiltInCategory;
+                                RevitAPI.BuiltInCategory subBuiltInCategory = subCat.BuiltInCategory;
 
                                 if (RevitAPI.DirectShape.IsValidCategoryId(subCat.Id, doc) && subCat.CategoryType == RevitAPI.CategoryType.Model)
                                 {
-                                    DumpedCategory subCatReplacement = new DumpedCategory(subCategoryType.ToString(), subCat.Name);
+                                    DumpedCategory subCatReplacement = new DumpedCategory(subBuiltInCategory.ToString(), subCat.Name);
                                     // Empty subcategory lists are set to null so
                                     // NullValueHandling.Ignore leaves them out of the JSON.
                                     subCatReplacement.SetEmptySubCategoriesNull();
@@ -276,10 +274,10 @@ namespace Autodesk.IWExportToRevit
         public Result OnStartup(UIControlledApplication app)
         {
 
-            string pathAddition = Environment.GetEnvironmentVariable("PATH");
+            string currentPath = Environment.GetEnvironmentVariable("PATH");
             // The assembly folder is put first on PATH so native libraries beside the add-in are
             // found when they load.
-            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)  + ";" + pathAddition);
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)  + ";" + currentPath);
             RibbonPanel ribbonPanel = app.CreateRibbonPanel(Resources.CivilStructures);
             AddPluginButtons(ribbonPanel);
 
@@ -441,31 +439,31 @@ namespace Autodesk.IWExportToRevit
                 }
             }
             App.ShowMessageDialog(Resources.SharedParametersFilenameErrorTitle, Resources.SharedParametersFilenameError);
-            using (System.Windows.Forms.SaveFileDialog ofd = new System.Windows.Forms.SaveFileDialog())
+            using (System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog())
             {
-                ofd.Title = Resources.SharedParametersFilenameTile;
-                ofd.Filter = Resources.SharedParametersFilenameFilter;
-                ofd.FilterIndex = 1;
-                ofd.RestoreDirectory = true;
-                ofd.CheckPathExists = true;
-                ofd.CheckFileExists = false;
-                ofd.OverwritePrompt = false;
-                ofd.FileName = UpdateHandlerInfo.DefaultInfraWorksFileName;
-                ofd.FileOk += SaveFileDialog_FileOk;
+                saveFileDialog.Title = Resources.SharedParametersFilenameTile;
+                saveFileDialog.Filter = Resources.SharedParametersFilenameFilter;
+                saveFileDialog.FilterIndex = 1;
+                saveFileDialog.RestoreDirectory = true;
+                saveFileDialog.CheckPathExists = true;
+                saveFileDialog.CheckFileExists = false;
+                saveFileDialog.OverwritePrompt = false;
+                saveFileDialog.FileName = UpdateHandlerInfo.DefaultInfraWorksFileName;
+                saveFileDialog.FileOk += SaveFileDialog_FileOk;
                 bool completed = false;
                 do
                 {
-                    if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
                         try
                         {
-                            app.SharedParametersFilename = ofd.FileName;
+                            app.SharedParametersFilename = saveFileDialog.FileName;
                             if (app.OpenSharedParameterFile() != null)
                             {
                                 // The custom definitions are stored beside the shared parameters
                                 // file, so the cache is dropped when that file changes.
                                 ClearCustomPropertyDefinitions();
-                                CurrentSharedPropertiesFilePath = ofd.FileName;
+                                CurrentSharedPropertiesFilePath = saveFileDialog.FileName;
                                 return true;
                             }
                         }
@@ -652,8 +650,7 @@ namespace Autodesk.IWExportToRevit
                     Parameter parameter = projectInfo.LookupParameter(ImportVersion);
                     if ((parameter != null) && (parameter.HasValue))
                     {
-                        string strResponse = parameter.AsString();
-                        int.TryParse(strResponse, out response);
+                        int.TryParse(parameter.AsString(), out response);
                     }
                 }
                 catch
@@ -710,10 +707,10 @@ namespace Autodesk.IWExportToRevit
         /// was already imported. Otherwise it queues the update and processes it in the same call.
         /// With no watcher, it asks the user to pick a file instead.
         /// </summary>
-        private void RunCheckOnMainThread(UIApplication sender)
+        private void RunCheckOnMainThread(UIApplication uiApp)
         {
             System.Windows.Forms.DialogResult dialogResult = System.Windows.Forms.DialogResult.Cancel;
-            UIDocument uiDoc = sender.ActiveUIDocument;
+            UIDocument uiDoc = uiApp.ActiveUIDocument;
             RevitUpdateStatus requestedUpdate = null;
             string docName = uiDoc.Document.PathName.ToLower();
             bool schedulePickers = true;
@@ -730,14 +727,14 @@ namespace Autodesk.IWExportToRevit
                         // The watcher tracks the .json file. The matching .imx sits beside it with
                         // the same base name and is synced before its fingerprint is read.
                         string imxFileExternal = System.IO.Path.ChangeExtension(localCopyWatcher.UpdateStatus().JsonPath, ".imx");
-                        string imxFromID = DesktopConnectorHelper.SyncIMXItems(imxFileExternal);
+                        string imxFile = DesktopConnectorHelper.SyncIMXItems(imxFileExternal);
                         RevitUpdateStatus updateStatus = localCopyWatcher.UpdateStatus();
                         // The fingerprint comparison only applies to status version 2.0 or later,
                         // to files in the workspace, and when update info is present. In every
                         // other case the update is queued without it.
-                        if (updateStatus.Version >= App.ActiveVersion && DesktopConnectorHelper.IsFileInWorkspace(imxFromID) && updateStatus.UpdateInfo != null)
+                        if (updateStatus.Version >= App.ActiveVersion && DesktopConnectorHelper.IsFileInWorkspace(imxFile) && updateStatus.UpdateInfo != null)
                         {
-                            string updateFingerPrintId = App.GetFingerPrintId(imxFromID);
+                            string updateFingerPrintId = App.GetFingerPrintId(imxFile);
                             // "No pending updates" means one of two things. Either the file's
                             // fingerprint differs from the recorded update id, or it equals the id
                             // stored by the last import in the document.
@@ -762,10 +759,10 @@ namespace Autodesk.IWExportToRevit
                         // The pending request is copied at once, with actions forced on, so the
                         // TryGetValue branch below finds it in this same call.
                         CopyPendingUpdateRequests(false);
-                        if (System.IO.File.Exists(imxFromID))
+                        if (System.IO.File.Exists(imxFile))
                         {
-                            updateStatus.EnforceUpdatePath(imxFromID);
-                            App.RelinkDocuments(uiDoc.Document, imxFromID);
+                            updateStatus.EnforceUpdatePath(imxFile);
+                            App.RelinkDocuments(uiDoc.Document, imxFile);
                         }
                     }
                 }
@@ -785,7 +782,7 @@ namespace Autodesk.IWExportToRevit
                         string basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                         requestedUpdate = RevitUpdateStatus.LoadStatus(jsonFileName, basePath);
                         requestedUpdate.EnsurePathsAreUpdated(jsonFileName);
-                        dialogResult = ImportImxCommand.ApplyUpdate(sender, requestedUpdate, true);
+                        dialogResult = ImportImxCommand.ApplyUpdate(uiApp, requestedUpdate, true);
                         // Retry means the import asked for the document to be linked. A watcher is
                         // registered only when the create path exists, and the result then becomes
                         // Ignore, so the status file is not cleared.
@@ -852,7 +849,7 @@ namespace Autodesk.IWExportToRevit
                             App.ShowMessageDialog(Resources.NoPendingUpdatesTitle, Resources.NoPendingUpdatesMessage);
                             return;
                         }
-                        dialogResult = ImportImxCommand.ApplyUpdate(sender, requestedUpdate, false);
+                        dialogResult = ImportImxCommand.ApplyUpdate(uiApp, requestedUpdate, false);
                     }
                     catch (Exception ex)
                     {
@@ -874,10 +871,10 @@ namespace Autodesk.IWExportToRevit
         /// Same tests as the queued branch of RunCheckOnMainThread, but silent. When nothing needs
         /// doing, the request is just dropped and no message is shown.
         /// </summary>
-        private void RunCheckUpdateOnMainThread(UIApplication sender)
+        private void RunCheckUpdateOnMainThread(UIApplication uiApp)
         {
             System.Windows.Forms.DialogResult dialogResult = System.Windows.Forms.DialogResult.Cancel;
-            UIDocument uiDoc = sender.ActiveUIDocument;
+            UIDocument uiDoc = uiApp.ActiveUIDocument;
             RevitUpdateStatus requestedUpdate = null;
             string docName = uiDoc.Document.PathName.ToLower();
             if (m_updateRequests.TryGetValue(docName, out requestedUpdate))
@@ -905,7 +902,7 @@ namespace Autodesk.IWExportToRevit
                             m_updateRequests.Remove(docName);
                             return;
                         }
-                        dialogResult = ImportImxCommand.ApplyUpdate(sender, requestedUpdate, false);
+                        dialogResult = ImportImxCommand.ApplyUpdate(uiApp, requestedUpdate, false);
                     }
                     catch (Exception ex)
                     {
@@ -928,11 +925,7 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         public void RequestApplyUpdate(string docName, RevitUpdateStatus update)
         {
-            var invokeLambda = new Action<object>((object param) =>
-            {
-                m_updatePendingRequests[docName] = update;
-            });
-            invokeLambda(m_uiApp);
+            m_updatePendingRequests[docName] = update;
         }
 
         /// <summary>
