@@ -59,7 +59,7 @@ namespace Autodesk.IWExportToRevit
             {
                 if (null == _createSchema)
                 {
-                    _createSchema = Schema.Lookup(new Guid("0E213780-EE4E-4793-BB46-971C920AE770"));
+                    _createSchema = Schema.Lookup(new Guid(Generator.REVIT_SCHEMA_CREATE_GUID));
                 }
                 return _createSchema;
             }
@@ -168,13 +168,13 @@ namespace Autodesk.IWExportToRevit
             if (null == entity)
                 return null;
 
-            IDictionary<string, string> sDetails = new Dictionary<string, string>();
+            IDictionary<string, string> slicesDetails = new Dictionary<string, string>();
             Field field = schema.GetField(IW_SLICES_STR);
             if (null != field)
             {
-                sDetails = entity.Get<IDictionary<string, string>>(field, DisplayUnitType.DUT_GENERAL);
+                slicesDetails = entity.Get<IDictionary<string, string>>(field, DisplayUnitType.DUT_GENERAL);
             }
-            return sDetails;
+            return slicesDetails;
         }
 
         /// <summary>
@@ -185,10 +185,8 @@ namespace Autodesk.IWExportToRevit
         {
             UIApplication uiApp = commandData.Application;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
             Document doc = uiDoc.Document;
             Selection selection = uiDoc.Selection;
-            StringBuilder status = new StringBuilder();
             foreach (ElementId id in selection.GetElementIds())
             {
                 Element elem = doc.GetElement(id);
@@ -239,14 +237,14 @@ namespace Autodesk.IWExportToRevit
                 DirectShape ds = e as DirectShape;
                 if (null != ds)
                 {
-                    string id = "";
-                    string TN = "";
-                    long CID = 0;
-                    long FID = 0;
-                    IDictionary<string, string> details = GetElementDetails(false, ref id, ref TN, ref CID, ref FID, ref ds);
+                    string shapeGuid = "";
+                    string shapeTypeName = "";
+                    long shapeCid = 0;
+                    long shapeFid = 0;
+                    IDictionary<string, string> details = GetElementDetails(false, ref shapeGuid, ref shapeTypeName, ref shapeCid, ref shapeFid, ref ds);
                     if (null != details)
                     {
-                        if (guid == id && typeName == TN && fid == FID)
+                        if (guid == shapeGuid && typeName == shapeTypeName && fid == shapeFid)
                         {
                             return ds;
                         }
@@ -260,7 +258,6 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         private static DirectShape FindElement(UIApplication uiApp, string guid, string typeName, long fid)
         {
-            Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
             Document doc = uiApp.ActiveUIDocument.Document;
             FilteredElementCollector collector = new FilteredElementCollector(doc).WhereElementIsNotElementType();
             foreach (Element e in collector)
@@ -270,14 +267,14 @@ namespace Autodesk.IWExportToRevit
                 DirectShape ds = e as DirectShape;
                 if (null != ds)
                 {
-                    string id = "";
-                    string TN = "";
-                    long CID = 0;
-                    long FID = 0;
-                    IDictionary<string, string> details = GetElementDetails(false, ref id, ref TN, ref CID, ref FID, ref ds);
+                    string shapeGuid = "";
+                    string shapeTypeName = "";
+                    long shapeCid = 0;
+                    long shapeFid = 0;
+                    IDictionary<string, string> details = GetElementDetails(false, ref shapeGuid, ref shapeTypeName, ref shapeCid, ref shapeFid, ref ds);
                     if (null != details)
                     {
-                        if (guid == id && typeName == TN && fid == FID)
+                        if (guid == shapeGuid && typeName == shapeTypeName && fid == shapeFid)
                         {
                             return ds;
                         }
@@ -316,130 +313,130 @@ namespace Autodesk.IWExportToRevit
             }
 
             // Object identifier is the guid
-            Field srcField1, dstField1;
-            srcField1 = updateSchema.GetField(IW_GUID_STR);
-            dstField1 = createSchema.GetField(IW_GUID_STR);
-            if (null != srcField1 && null != dstField1)
+            Field srcGuidField, dstGuidField;
+            srcGuidField = updateSchema.GetField(IW_GUID_STR);
+            dstGuidField = createSchema.GetField(IW_GUID_STR);
+            if (null != srcGuidField && null != dstGuidField)
             {
-                string srcGuid = srcEntity.Get<string>(srcField1);
-                dstEntity.Set<string>(dstField1, srcGuid);
+                string srcGuid = srcEntity.Get<string>(srcGuidField);
+                dstEntity.Set<string>(dstGuidField, srcGuid);
             }
-            Field srcField2, dstField2;
-            srcField2 = updateSchema.GetField(IW_TYPENAME_STR);
-            dstField2 = createSchema.GetField(IW_TYPENAME_STR);
-            if (null != srcField2 && null != dstField2)
+            Field srcTypeNameField, dstTypeNameField;
+            srcTypeNameField = updateSchema.GetField(IW_TYPENAME_STR);
+            dstTypeNameField = createSchema.GetField(IW_TYPENAME_STR);
+            if (null != srcTypeNameField && null != dstTypeNameField)
             {
-                string srcTN = srcEntity.Get<string>(srcField2);
-                dstEntity.Set<string>(dstField2, srcTN);
+                string srcTN = srcEntity.Get<string>(srcTypeNameField);
+                dstEntity.Set<string>(dstTypeNameField, srcTN);
             }
-            Field srcField3, dstField3;
-            srcField3 = updateSchema.GetField(IW_CID_STR);
-            dstField3 = createSchema.GetField(IW_CID_STR);
-            if (null != srcField3 && null != dstField3)
+            Field srcCidField, dstCidField;
+            srcCidField = updateSchema.GetField(IW_CID_STR);
+            dstCidField = createSchema.GetField(IW_CID_STR);
+            if (null != srcCidField && null != dstCidField)
             {
                 // Round-tripping through long rejects non-numeric ids with an exception and
                 // normalizes the text, e.g. "007" becomes "7".
-                long srcCID = Int64.Parse(srcEntity.Get<string>(srcField3));
-                dstEntity.Set<string>(dstField3, srcCID.ToString());
+                long srcCID = Int64.Parse(srcEntity.Get<string>(srcCidField));
+                dstEntity.Set<string>(dstCidField, srcCID.ToString());
             }
-            Field srcField4, dstField4;
-            srcField4 = updateSchema.GetField(IW_FID_STR);
-            dstField4 = createSchema.GetField(IW_FID_STR);
-            if (null != srcField4 && null != dstField4)
+            Field srcFidField, dstFidField;
+            srcFidField = updateSchema.GetField(IW_FID_STR);
+            dstFidField = createSchema.GetField(IW_FID_STR);
+            if (null != srcFidField && null != dstFidField)
             {
-                long srcFID = Int64.Parse(srcEntity.Get<string>(srcField4));
-                dstEntity.Set<string>(dstField4, srcFID.ToString());
+                long srcFID = Int64.Parse(srcEntity.Get<string>(srcFidField));
+                dstEntity.Set<string>(dstFidField, srcFID.ToString());
             }
 
             // IW_DIMS
-            Field srcField5, dstField5;
-            srcField5 = updateSchema.GetField(IW_DIMS_STR);
-            dstField5 = createSchema.GetField(IW_DIMS_STR);
-            if (null != srcField5 && null != dstField5)
+            Field srcDimsField, dstDimsField;
+            srcDimsField = updateSchema.GetField(IW_DIMS_STR);
+            dstDimsField = createSchema.GetField(IW_DIMS_STR);
+            if (null != srcDimsField && null != dstDimsField)
             {
                 // Old-format destinations need doubles; unparseable values become 0.0, and a null
                 // source map leaves the field unset.
                 if (IsOldSchemaFile)
                 {
                     // This is a work around, old fileschema were wrong, Revit 15 & 16
-                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcField5, DisplayUnitType.DUT_GENERAL);
-                    IDictionary<string, double> dims2 = new Dictionary<string, double>();
+                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcDimsField, DisplayUnitType.DUT_GENERAL);
+                    IDictionary<string, double> doubleDims = new Dictionary<string, double>();
                     if (null != dims)
                     {
                         foreach (KeyValuePair<string, string> dim in dims)
                         {
-                            double dd = 0.0;
-                            if (double.TryParse(dim.Value, out dd))
+                            double value = 0.0;
+                            if (double.TryParse(dim.Value, out value))
                             {
-                                dims2[dim.Key] = dd;
+                                doubleDims[dim.Key] = value;
                             }
                             else
                             {
-                                dims2[dim.Key] = 0.0;
+                                doubleDims[dim.Key] = 0.0;
                             }
                         }
-                        dstEntity.Set<IDictionary<string, double>>(dstField5, dims2,  DisplayUnitType.DUT_GENERAL);
+                        dstEntity.Set<IDictionary<string, double>>(dstDimsField, doubleDims,  DisplayUnitType.DUT_GENERAL);
                     }
                 }
                 else
                 {
-                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcField5, DisplayUnitType.DUT_GENERAL);
+                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcDimsField, DisplayUnitType.DUT_GENERAL);
                     // A null source map is written as an empty map so the field always holds a
                     // value.
                     if (null == dims)
                         dims = new Dictionary<string, string>();
-                    dstEntity.Set<IDictionary<string, string>>(dstField5, dims, DisplayUnitType.DUT_GENERAL);
+                    dstEntity.Set<IDictionary<string, string>>(dstDimsField, dims, DisplayUnitType.DUT_GENERAL);
                 }
             }
 
             // IW_STATIC_DIMS
-            Field srcField6, dstField6;
-            srcField6 = updateSchema.GetField(IW_STATIC_DIMS_STR);
-            dstField6 = createSchema.GetField(IW_STATIC_DIMS_STR);
-            if (null != srcField6 && null != dstField6)
+            Field srcStaticDimsField, dstStaticDimsField;
+            srcStaticDimsField = updateSchema.GetField(IW_STATIC_DIMS_STR);
+            dstStaticDimsField = createSchema.GetField(IW_STATIC_DIMS_STR);
+            if (null != srcStaticDimsField && null != dstStaticDimsField)
             {
                 // This is a work around, old fileschema were wrong, Revit 15 & 16
                 if (IsOldSchemaFile)
                 {
-                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcField6, DisplayUnitType.DUT_GENERAL);
-                    IDictionary<string, double> dims2 = new Dictionary<string, double>();
+                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcStaticDimsField, DisplayUnitType.DUT_GENERAL);
+                    IDictionary<string, double> doubleDims = new Dictionary<string, double>();
                     if (null != dims)
                     {
                         foreach (KeyValuePair<string, string> dim in dims)
                         {
-                            double dd = 0.0;
-                            if (double.TryParse(dim.Value, out dd))
+                            double value = 0.0;
+                            if (double.TryParse(dim.Value, out value))
                             {
-                                dims2[dim.Key] = dd;
+                                doubleDims[dim.Key] = value;
                             }
                             else
                             {
-                                dims2[dim.Key] = 0.0;
+                                doubleDims[dim.Key] = 0.0;
                             }
                         }
-                        dstEntity.Set<IDictionary<string, double>>(dstField6, dims2, DisplayUnitType.DUT_GENERAL);
+                        dstEntity.Set<IDictionary<string, double>>(dstStaticDimsField, doubleDims, DisplayUnitType.DUT_GENERAL);
                     }
                 }
                 else
                 {
-                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcField6, DisplayUnitType.DUT_GENERAL);
+                    IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcStaticDimsField, DisplayUnitType.DUT_GENERAL);
                     if (null == dims)
                         dims = new Dictionary<string, string>();
-                    dstEntity.Set<IDictionary<string, string>>(dstField6, dims, DisplayUnitType.DUT_GENERAL);
+                    dstEntity.Set<IDictionary<string, string>>(dstStaticDimsField, dims, DisplayUnitType.DUT_GENERAL);
                 }
             }
 
             // IW_SLICE
-            Field srcField7, dstField7;
-            srcField7 = updateSchema.GetField(IW_SLICES_STR);
-            dstField7 = createSchema.GetField(IW_SLICES_STR);
-            if (null != srcField7 && null != dstField7)
+            Field srcSlicesField, dstSlicesField;
+            srcSlicesField = updateSchema.GetField(IW_SLICES_STR);
+            dstSlicesField = createSchema.GetField(IW_SLICES_STR);
+            if (null != srcSlicesField && null != dstSlicesField)
             {
-                IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcField7, DisplayUnitType.DUT_GENERAL);
+                IDictionary<string, string> dims = srcEntity.Get<IDictionary<string, string>>(srcSlicesField, DisplayUnitType.DUT_GENERAL);
                 if (null == dims)
                     dims = new Dictionary<string, string>();
                 // Written without a unit type, unlike the other maps.
-                dstEntity.Set<IDictionary<string, string>>(dstField7, dims);
+                dstEntity.Set<IDictionary<string, string>>(dstSlicesField, dims);
             }
 
             // Update the destination element; the entity read from it is a copy, so an existing
@@ -454,34 +451,30 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         public static DialogResult ApplyUpdate(UIApplication uiApp, RevitUpdateStatus updateReq)
         {
-            DialogResult inStatus = DialogResult.Cancel;
+            DialogResult result = DialogResult.Cancel;
 
             if (null == uiApp.ActiveUIDocument || null == updateReq.UpdateInfo
                 || !File.Exists(updateReq.Destination) || !File.Exists(updateReq.UpdateInfo.Path))
-                return inStatus;
+                return result;
 
             Document docActive = uiApp.ActiveUIDocument.Document;
             Autodesk.Revit.ApplicationServices.Application app = uiApp.Application;
             Process cur = Process.GetCurrentProcess();
             ApplyUpdateDialog dlg = new ApplyUpdateDialog(updateReq);
-            inStatus = dlg.ShowDialog(new RevitMainWindowHandle(cur.MainWindowHandle));
-            if (DialogResult.OK == inStatus)
+            result = dlg.ShowDialog(new RevitMainWindowHandle(cur.MainWindowHandle));
+            if (DialogResult.OK == result)
             {
-                Document doc = app.OpenDocumentFile(updateReq.UpdateInfo.Path);
-                if (null != doc)
+                Document updateDoc = app.OpenDocumentFile(updateReq.UpdateInfo.Path);
+                if (null != updateDoc)
                 {
                     // Reset before every update so a previous clash result does not carry over.
                     IsOldSchemaFile = false;
+                    // A clash always stops the update here.
                     if (IsASchemaClash(docActive))
                     {
-                        // The second call repeats the first and always yields the same result, so
-                        // a clash always stops the update here.
-                        if (IsASchemaClash(docActive))
-                        {
-                            doc.Close(false);
-                            TaskDialog.Show("Restart Revit", "To apply this update, please save your work, restart Revit, and reopen " + Path.GetFileName(updateReq.CreateInfo.Path) + ".");
-                            return DialogResult.Ignore;
-                        }
+                        updateDoc.Close(false);
+                        TaskDialog.Show("Restart Revit", "To apply this update, please save your work, restart Revit, and reopen " + Path.GetFileName(updateReq.CreateInfo.Path) + ".");
+                        return DialogResult.Ignore;
                     }
                     try
                     {
@@ -493,31 +486,31 @@ namespace Autodesk.IWExportToRevit
                         RemoveRoadFeatures(docActive);
                         // Removal must run before the updates, because it compares the project
                         // against the update document.
-                        RemoveDeletedFeatures(docActive, doc);
-                        CreateTypedFeatures(docActive, doc, BuiltInCategory.OST_GenericModel, "ROADS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_GenericModel, "GENERIC_CITY_FEATURES");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_Decks, "DECKS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_Abutments, "ABUTMENTS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_Piers, "PIERS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_PierFoundations, "PIERFOUNDATIONS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_Segments, "SEGMENTS");
-                        UpdateTypedFeatures(docActive, doc, BuiltInCategory.OST_Girders, "GIRDERS");
+                        RemoveDeletedFeatures(docActive, updateDoc);
+                        CreateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_GenericModel, "ROADS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_GenericModel, "GENERIC_CITY_FEATURES");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_Decks, "DECKS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_Abutments, "ABUTMENTS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_Piers, "PIERS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_PierFoundations, "PIERFOUNDATIONS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_Segments, "SEGMENTS");
+                        UpdateTypedFeatures(docActive, updateDoc, BuiltInCategory.OST_Girders, "GIRDERS");
                         // Saved only when every step succeeded; on an exception earlier steps stay
                         // committed but unsaved.
                         docActive.Save();
                     }
                     catch (Exception ex)
                     {
-                        inStatus = DialogResult.Ignore;
+                        result = DialogResult.Ignore;
                         TaskDialog.Show("Failed To Apply Update", ex.ToString());
                     }
                     // The update document is closed without saving in both success and failure.
-                    doc.Close(false);
+                    updateDoc.Close(false);
                 }
                 else
-                    inStatus = DialogResult.Cancel;
+                    result = DialogResult.Cancel;
             }
-            return inStatus;
+            return result;
         }
         /// <summary>
         /// Tests only the first generic-model direct shape found; a read failure marks the file as
@@ -559,23 +552,23 @@ namespace Autodesk.IWExportToRevit
         private static void RemoveRoadFeatures(Document docToImportTo)
         {
             ICollection<ElementId> ids2Delete = new List<ElementId>();
-            ElementCategoryFilter filter0 = new ElementCategoryFilter(BuiltInCategory.OST_GenericModel);
-            IList<Element> elems = new FilteredElementCollector(docToImportTo).WherePasses(filter0).ToElements();
-            foreach (Element elem0 in elems)
+            ElementCategoryFilter filter = new ElementCategoryFilter(BuiltInCategory.OST_GenericModel);
+            IList<Element> elems = new FilteredElementCollector(docToImportTo).WherePasses(filter).ToElements();
+            foreach (Element element in elems)
             {
-                if (null == elem0.Category)
+                if (null == element.Category)
                     continue;
-                DirectShape ds0 = elem0 as DirectShape;
-                if (null != ds0)
+                DirectShape projectShape = element as DirectShape;
+                if (null != projectShape)
                 {
                     string guid = "";
                     string typeName = "";
                     long cid = 0;
                     long fid = 0;
-                    IDictionary<string, string> details = GetElementDetails(false, ref guid, ref typeName, ref cid, ref fid, ref ds0);
+                    GetElementDetails(false, ref guid, ref typeName, ref cid, ref fid, ref projectShape);
                     if ("ROADS" == typeName)
                     {
-                        ids2Delete.Add(ds0.Id);
+                        ids2Delete.Add(projectShape.Id);
                     }
                 }
             }
@@ -605,12 +598,12 @@ namespace Autodesk.IWExportToRevit
                 DirectShape ds = delem as DirectShape;
                 if (null == ds)
                     continue;
-                string id = "";
-                string TN = "";
-                long CID = 0;
-                long FID = 0;
-                IDictionary<string, string> details = GetElementDetails(true, ref id, ref TN, ref CID, ref FID, ref ds);
-                if (guid == id && TN == typeName)
+                string shapeGuid = "";
+                string shapeTypeName = "";
+                long shapeCid = 0;
+                long shapeFid = 0;
+                GetElementDetails(true, ref shapeGuid, ref shapeTypeName, ref shapeCid, ref shapeFid, ref ds);
+                if (guid == shapeGuid && shapeTypeName == typeName)
                     return ds;
             }
             return null;
@@ -622,20 +615,20 @@ namespace Autodesk.IWExportToRevit
         private static void RemoveDeletedTypedFeatures(Document docToImportTo, Document docToImportFrom, BuiltInCategory category, string pTypeName)
         {
             ICollection<ElementId> ids2Delete = new List<ElementId>();
-            ElementCategoryFilter filter0 = new ElementCategoryFilter(category);
-            IList<Element> elems = new FilteredElementCollector(docToImportTo).WherePasses(filter0).ToElements();
-            foreach (Element elem0 in elems)
+            ElementCategoryFilter filter = new ElementCategoryFilter(category);
+            IList<Element> elems = new FilteredElementCollector(docToImportTo).WherePasses(filter).ToElements();
+            foreach (Element element in elems)
             {
-                if (null == elem0.Category)
+                if (null == element.Category)
                     continue;
-                DirectShape ds0 = elem0 as DirectShape;
-                if (null != ds0)
+                DirectShape projectShape = element as DirectShape;
+                if (null != projectShape)
                 {
                     string guid = "";
                     string typeName = "";
                     long cid = 0;
                     long fid = 0;
-                    IDictionary<string, string> details = GetElementDetails(false, ref guid, ref typeName, ref cid, ref fid, ref ds0);
+                    GetElementDetails(false, ref guid, ref typeName, ref cid, ref fid, ref projectShape);
                     if (typeName == pTypeName && !String.IsNullOrEmpty(guid))
                     {
                         // Check if element has been deleted
@@ -643,8 +636,8 @@ namespace Autodesk.IWExportToRevit
                         if (null == ds)
                         {
                             // This is not an element that is in the exported iModel, let's delete it!
-                            ds0.Pinned = false;
-                            ids2Delete.Add(ds0.Id);
+                            projectShape.Pinned = false;
+                            ids2Delete.Add(projectShape.Id);
                         }
                     }
                 }
@@ -697,30 +690,30 @@ namespace Autodesk.IWExportToRevit
             {
                 trans.Start();
                 Transform xForm = Transform.Identity;
-                ElementCategoryFilter filter1 = new ElementCategoryFilter(category);
-                IList<Element> elems1 = new FilteredElementCollector(docToImportFrom).WherePasses(filter1).ToElements();
-                foreach (Element elem1 in elems1)
+                ElementCategoryFilter filter = new ElementCategoryFilter(category);
+                IList<Element> elems = new FilteredElementCollector(docToImportFrom).WherePasses(filter).ToElements();
+                foreach (Element element in elems)
                 {
-                    if (null == elem1.Category)
+                    if (null == element.Category)
                         continue;
-                    DirectShape ds1 = elem1 as DirectShape;
-                    if (null != ds1)
+                    DirectShape updateShape = element as DirectShape;
+                    if (null != updateShape)
                     {
                         string guid = "";
                         string typeName = "";
                         long cid = 0;
                         long fid = 0;
-                        IDictionary<string, string> details = GetElementDetails(true, ref guid, ref typeName, ref cid, ref fid, ref ds1);
+                        GetElementDetails(true, ref guid, ref typeName, ref cid, ref fid, ref updateShape);
                         if (typeName == pTypeName)
                         {
                             Options geometryOptions = new Options();
                             geometryOptions.IncludeNonVisibleObjects = false;
-                            Autodesk.Revit.DB.GeometryElement geomElem1 = ds1.get_Geometry(geometryOptions);
-                            Autodesk.Revit.DB.GeometryElement transformedGeomElem1 = geomElem1.GetTransformed(xForm);
+                            Autodesk.Revit.DB.GeometryElement geomElem = updateShape.get_Geometry(geometryOptions);
+                            Autodesk.Revit.DB.GeometryElement transformedGeomElem = geomElem.GetTransformed(xForm);
                             List<GeometryObject> geoms = new List<GeometryObject>();
-                            if (null != transformedGeomElem1)
+                            if (null != transformedGeomElem)
                             {
-                                foreach (GeometryObject obj in transformedGeomElem1)
+                                foreach (GeometryObject obj in transformedGeomElem)
                                 {
                                     if (null != obj)
                                     {
@@ -736,7 +729,7 @@ namespace Autodesk.IWExportToRevit
                                 if (0 != geoms.Count)
                                 {
                                     newDs.SetShape(geoms);
-                                    SetElementDimensions(ds1, newDs);
+                                    SetElementDimensions(updateShape, newDs);
                                     newDs.Pinned = true;
                                 }
                             }
@@ -757,20 +750,20 @@ namespace Autodesk.IWExportToRevit
             {
                 trans.Start();
                 Transform xForm = Transform.Identity;
-                ElementCategoryFilter filter1 = new ElementCategoryFilter(category);
-                IList<Element> elems1 = new FilteredElementCollector(docToImportFrom).WherePasses(filter1).ToElements();
-                foreach (Element elem1 in elems1)
+                ElementCategoryFilter filter = new ElementCategoryFilter(category);
+                IList<Element> elems = new FilteredElementCollector(docToImportFrom).WherePasses(filter).ToElements();
+                foreach (Element element in elems)
                 {
-                    if (null == elem1.Category)
+                    if (null == element.Category)
                         continue;
-                    DirectShape ds1 = elem1 as DirectShape;
-                    if (null != ds1)
+                    DirectShape updateShape = element as DirectShape;
+                    if (null != updateShape)
                     {
                         string guid = "";
                         string typeName = "";
                         long cid = 0;
                         long fid = 0;
-                        IDictionary<string, string> details = GetElementDetails(true, ref guid, ref typeName, ref cid, ref fid, ref ds1);
+                        GetElementDetails(true, ref guid, ref typeName, ref cid, ref fid, ref updateShape);
                         if (typeName == pTypeName)
                         {
                             // A changed fid does not match, so a new shape is created and the old
@@ -782,12 +775,12 @@ namespace Autodesk.IWExportToRevit
                             }
                             Options geometryOptions = new Options();
                             geometryOptions.IncludeNonVisibleObjects = false;
-                            Autodesk.Revit.DB.GeometryElement geomElem1 = ds1.get_Geometry(geometryOptions);
-                            Autodesk.Revit.DB.GeometryElement transformedGeomElem1 = geomElem1.GetTransformed(xForm);
+                            Autodesk.Revit.DB.GeometryElement geomElem = updateShape.get_Geometry(geometryOptions);
+                            Autodesk.Revit.DB.GeometryElement transformedGeomElem = geomElem.GetTransformed(xForm);
                             List<GeometryObject> geoms = new List<GeometryObject>();
-                            if (null != transformedGeomElem1)
+                            if (null != transformedGeomElem)
                             {
-                                foreach (GeometryObject obj in transformedGeomElem1)
+                                foreach (GeometryObject obj in transformedGeomElem)
                                 {
                                     if (null != obj)
                                     {
@@ -801,7 +794,7 @@ namespace Autodesk.IWExportToRevit
                                 // create, an empty geometry list is still applied.
                                 newDs.Pinned = false;
                                 newDs.SetShape(geoms);
-                                SetElementDimensions(ds1, newDs);
+                                SetElementDimensions(updateShape, newDs);
                                 newDs.Pinned = true;
                             }
                         }
