@@ -17,7 +17,6 @@ namespace Autodesk.IWExportToRevit
         {
             bool bRet = false;
 
-            Document doc = uiApp.ActiveUIDocument?.Document;
             Selection selection = uiApp.ActiveUIDocument?.Selection;
 
             // If some elements are selected, the command IW_RetrieveInfo is available

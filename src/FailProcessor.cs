@@ -75,9 +75,7 @@ namespace Autodesk.IWExportToRevit
                 // Cleared at the start of each pass, so the flag reflects only the failures in
                 // this call.
                 _gReactor.SetHasFailures(false);
-                IList<FailureMessageAccessor> failList;
-                failList = failuresAccessor.GetFailureMessages();
-                foreach (var failureMessageAccessor in failList)
+                foreach (var failureMessageAccessor in failuresAccessor.GetFailureMessages())
                 {
                     // Station label alignment checks are neither logged nor deleted; the host
                     // handles them.

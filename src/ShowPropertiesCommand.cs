@@ -115,11 +115,11 @@ namespace Autodesk.IWExportToRevit
             var uiDoc = uiApp.ActiveUIDocument;
             var doc = uiDoc.Document;
 
-            Selection selections = uiDoc.Selection;
-            if (selections == null || selections.GetElementIds().Count == 0)
+            Selection selection = uiDoc.Selection;
+            if (selection == null || selection.GetElementIds().Count == 0)
                 return Result.Succeeded;
 
-            foreach (var id in selections.GetElementIds())
+            foreach (var id in selection.GetElementIds())
             {
                 var e = doc.GetElement(id);
                 // Non-DirectShape elements are skipped silently. Only DirectShapes carry the
