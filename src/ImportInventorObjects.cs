@@ -55,8 +55,7 @@ namespace Autodesk.IWExportToRevit
         public List<RevitCategoryKeyValue> Mapping { get; set; }
         public void Add(string key, string value)
         {
-            RevitCategoryKeyValue mappingPair = new RevitCategoryKeyValue() { Key = key, Value = value };
-            Mapping.Add(mappingPair);
+            Mapping.Add(new RevitCategoryKeyValue() { Key = key, Value = value });
         }
     }
 
@@ -151,8 +150,7 @@ namespace Autodesk.IWExportToRevit
             }
             if (fromJson)
             {
-                SlicePropertyDefinition def = JsonConvert.DeserializeObject<SlicePropertyDefinition>(value);
-                return def;
+                return JsonConvert.DeserializeObject<SlicePropertyDefinition>(value);
             }
             return new SlicePropertyDefinition() { Value = value };
         }
@@ -175,8 +173,7 @@ namespace Autodesk.IWExportToRevit
             slicePropDef.Value = value;
 
             JsonSerializerSettings settings = new JsonSerializerSettings();
-            string dom = JsonConvert.SerializeObject(slicePropDef, settings);
-            return dom;
+            return JsonConvert.SerializeObject(slicePropDef, settings);
         }
 
         public static string SlicePropertyToDom(string keyName, string value)
@@ -187,8 +184,7 @@ namespace Autodesk.IWExportToRevit
             slicePropDef.Tooltip = keyName;
             slicePropDef.Value = value;
             JsonSerializerSettings settings = new JsonSerializerSettings();
-            string dom = JsonConvert.SerializeObject(slicePropDef, settings);
-            return dom;
+            return JsonConvert.SerializeObject(slicePropDef, settings);
         }
 
         /// <summary>
@@ -219,18 +215,18 @@ namespace Autodesk.IWExportToRevit
                             string revitCategoryValue = keyValuePair.Value;
 
                             // See if we mapped it before.  
-                            int testIdx = 0;
+                            int classNameIndex = 0;
                             bool found = false;
-                            foreach (string test in updateReq.CreateInfo.CategoryClassNames)
+                            foreach (string className in updateReq.CreateInfo.CategoryClassNames)
                             {
                                 // The index check allows for lists of different lengths; a class
                                 // name past the end of the overrides never counts as a match.
-                                if (revitCategoryKey == test && testIdx < updateReq.CreateInfo.CategoryOverrides.Count && revitCategoryValue == updateReq.CreateInfo.CategoryOverrides[testIdx])
+                                if (revitCategoryKey == className && classNameIndex < updateReq.CreateInfo.CategoryOverrides.Count && revitCategoryValue == updateReq.CreateInfo.CategoryOverrides[classNameIndex])
                                 {
                                     found = true;
                                     break;
                                 }
-                                testIdx++;
+                                classNameIndex++;
                             }
 
                             if (!found)

@@ -197,19 +197,19 @@ namespace Autodesk.IWExportToRevit
                 // empty string, CreateDirectory rejects it, and the call ends in the error dialog
                 // and false.
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path));
-                var s = new JsonSerializerSettings();
-                s.Formatting = Newtonsoft.Json.Formatting.Indented;
+                var settings = new JsonSerializerSettings();
+                settings.Formatting = Newtonsoft.Json.Formatting.Indented;
                 // Auto writes a $type entry only where an object's runtime type differs from its
                 // declared type.
-                s.TypeNameHandling = TypeNameHandling.Auto;
-                string jsonString = JsonConvert.SerializeObject(value, s);
+                settings.TypeNameHandling = TypeNameHandling.Auto;
+                string jsonString = JsonConvert.SerializeObject(value, settings);
                 // FileMode.Create truncates an existing file, so the previous content is fully
                 // replaced.
                 using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write))
                 {
-                    Byte[] info = new UTF8Encoding(true).GetBytes(jsonString);
+                    Byte[] bytes = new UTF8Encoding(true).GetBytes(jsonString);
                     
-                    fileStream.Write(info, 0, info.Length);
+                    fileStream.Write(bytes, 0, bytes.Length);
                     fileStream.Close();
                 }
                 return true;
@@ -243,13 +243,13 @@ namespace Autodesk.IWExportToRevit
                     {
                         using (var sr = new StreamReader(fs, Encoding.UTF8))
                         {
-                            string str = String.Empty;
+                            string line;
                             // Line breaks are dropped. The JSON still parses because no token
                             // needs a line break to separate it, and string values hold none
                             // unescaped.
-                            while ((str = sr.ReadLine()) != null)
+                            while ((line = sr.ReadLine()) != null)
                             {
-                                sb.Append(str);
+                                sb.Append(line);
                             }
                         }
                         fs.Close();

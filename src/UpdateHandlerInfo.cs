@@ -164,18 +164,18 @@ namespace Autodesk.IWExportToRevit
         {
             // Stored GUID mappings win over name lookup. If the GUID no longer matches a
             // SharedParameterElement in the document, the lookup falls through to the label.
-            if (PropertyMapping.TryGetValue(category, out var mapping1) && mapping1.TryGetValue(name, out var parameter))
+            if (PropertyMapping.TryGetValue(category, out var guidMapping) && guidMapping.TryGetValue(name, out var parameterGuid))
             {
                 // new Guid throws FormatException if the stored mapping value is not a valid GUID
                 // string.
-                var element = SharedParameterElement.Lookup(_document, new Guid(parameter));
+                var element = SharedParameterElement.Lookup(_document, new Guid(parameterGuid));
                 if (element != null)
                 {
                     return element.GetDefinition();
                 }
             }
 
-            if (!CategoryProperties.TryGetValue(category, out var mapping))
+            if (!CategoryProperties.TryGetValue(category, out var properties))
             {
                 return null;
             }
@@ -183,7 +183,7 @@ namespace Autodesk.IWExportToRevit
             // The parent key is cached under the localized ParentGuid label (see
             // GetOrCreateProperty), so it must be looked up under that label and not under its own
             // name.
-            return mapping.TryGetValue(name == "IW_PARENT_KEY" ? Properties.Resources.ParentGuid : label, out Definition result)
+            return properties.TryGetValue(name == "IW_PARENT_KEY" ? Properties.Resources.ParentGuid : label, out Definition result)
                 ? result
                 : null;
         }
@@ -436,21 +436,21 @@ namespace Autodesk.IWExportToRevit
                 return null;
             }
 
-            var label = propertyLabel;
+            var description = propertyLabel;
 
             if (parametersType != null)
             {
-                PropertyNaming parameter = null;
+                PropertyNaming parameterNaming = null;
                 // parametersType is keyed by the unprefixed name; a Tooltip only changes the
                 // description, never the definition name.
-                if (parametersType.TryGetValue(propertyNaming.Name, out parameter) && parameter != null)
+                if (parametersType.TryGetValue(propertyNaming.Name, out parameterNaming) && parameterNaming != null)
                 {
-                    if (!string.IsNullOrEmpty(parameter.Tooltip))
+                    if (!string.IsNullOrEmpty(parameterNaming.Tooltip))
                     {
-                        label = parameter.Tooltip;
+                        description = parameterNaming.Tooltip;
                     }
 
-                    if (parameter.IsStation)
+                    if (parameterNaming.IsStation)
                     {
                         propertyDataType = IWParameterType.Stationing;
                     }
@@ -590,7 +590,7 @@ namespace Autodesk.IWExportToRevit
                     // will create new property
                     ExternalDefinitionCreationOptions excOption = new ExternalDefinitionCreationOptions(propertyLabel, propertyDataTypeID)
                     {
-                        Description = label,
+                        Description = description,
                         GUID = string.IsNullOrEmpty(originalDefGuid) ? Guid.NewGuid() : Guid.Parse(originalDefGuid),
                         UserModifiable = false,
                         Visible = true,
@@ -721,8 +721,8 @@ namespace Autodesk.IWExportToRevit
             if (_view3D == null && _document != null)
             {
                 // Try to find default 3d view
-                var collectors = new FilteredElementCollector(_document).OfClass(typeof(View));
-                foreach (var obj in collectors)
+                var collector = new FilteredElementCollector(_document).OfClass(typeof(View));
+                foreach (var obj in collector)
                 {
                     // Only printable 3D views count, so view templates are skipped.
                     if (obj is View3D view && view.CanBePrinted)
@@ -739,8 +739,8 @@ namespace Autodesk.IWExportToRevit
                 }
 
                 ViewFamilyType vft = null;
-                collectors = new FilteredElementCollector(_document).OfClass(typeof(ViewFamilyType));
-                foreach (var obj in collectors)
+                collector = new FilteredElementCollector(_document).OfClass(typeof(ViewFamilyType));
+                foreach (var obj in collector)
                 {
                     if (obj is ViewFamilyType v && v.ViewFamily == ViewFamily.ThreeDimensional)
                     {

@@ -478,8 +478,8 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         public static bool GetPropertyValueAsBool(this object obj, string propertyName)
         {
-            object obRes = GetPropertyValue(obj, propertyName);
-            return (obRes != null && (bool)obRes);
+            object value = GetPropertyValue(obj, propertyName);
+            return (value != null && (bool)value);
         }
     }
 
