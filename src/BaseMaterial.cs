@@ -63,9 +63,9 @@ namespace Autodesk.IWExportToRevit
         /// </summary>
         public BaseMaterial(Document document, string name, byte red, byte green, byte blue)
         {
-            var Materials = new FilteredElementCollector(document).WherePasses(new ElementClassFilter(typeof(Autodesk.Revit.DB.Material))).Cast<Autodesk.Revit.DB.Material>();
+            var materials = new FilteredElementCollector(document).WherePasses(new ElementClassFilter(typeof(Autodesk.Revit.DB.Material))).Cast<Autodesk.Revit.DB.Material>();
             Element materialElement = null;
-            foreach(Autodesk.Revit.DB.Material m in Materials)
+            foreach(Autodesk.Revit.DB.Material m in materials)
             {
                 if (m.Name == name)
                 {

@@ -44,7 +44,7 @@ namespace Autodesk.IWExportToRevit
 
         private void EnsureCategoryMappingsCreated(string importType)
         {
-            if (!_categoryMappings.TryGetValue(importType, out HashSet<BuiltInCategory> mappings))
+            if (!_categoryMappings.TryGetValue(importType, out _))
             {
                 _categoryMappings[importType] = new HashSet<BuiltInCategory>();
                 // Throws KeyNotFoundException for a type with no default; only supported types are

@@ -18,30 +18,30 @@ namespace Autodesk.IWExportToRevit
             FilteredElementCollector materialCollector = new FilteredElementCollector(document);
             IEnumerable<Autodesk.Revit.DB.Material> materialList = materialCollector.WherePasses(new ElementClassFilter(typeof(Autodesk.Revit.DB.Material))).Cast<Autodesk.Revit.DB.Material>();
 
-            Element existElement = null;
+            Element existingMaterial = null;
             foreach (Autodesk.Revit.DB.Material m in materialList)
             {
                 // Name match is exact and case-sensitive; the first match wins and its colour is
                 // left unchanged.
                 if (m.Name == name)
                 {
-                    existElement = m;
+                    existingMaterial = m;
                     break;
                 }
             }
 
-            if (existElement != null)
+            if (existingMaterial != null)
             {
-                _materialId = existElement.Id;
+                _materialId = existingMaterial.Id;
             }
             else
             {
                 //Material doesn't exist, make new one
                 _materialId = Autodesk.Revit.DB.Material.Create(document, name);
-                Autodesk.Revit.DB.Material elem = document.GetElement(_materialId) as Autodesk.Revit.DB.Material;
+                Autodesk.Revit.DB.Material newMaterial = document.GetElement(_materialId) as Autodesk.Revit.DB.Material;
                 // Zero means fully opaque; the colour is set only on new materials.
-                elem.Transparency = 0;
-                elem.Color = new Color(red, green, blue);
+                newMaterial.Transparency = 0;
+                newMaterial.Color = new Color(red, green, blue);
             }
         }
 

@@ -64,35 +64,35 @@ namespace Autodesk.IWExportToRevit
                 List<XYZ> circumferenceOrigins = new List<XYZ>();
                 Origins.Add(circumferenceOrigins);
 
-                ExtrudedSection section_i = extrusion.Sections[i];
-                if (section_i.Profiles != null)
+                ExtrudedSection section = extrusion.Sections[i];
+                if (section.Profiles != null)
                 {
                     try
                     {
                         bool firstNormal = true;
 
-                        for (int j = 0; j < section_i.Profiles.Count; j++)
+                        for (int j = 0; j < section.Profiles.Count; j++)
                         {
                             string profileString = sectionString + ", profile=" + j;
-                            IWBridge.ShapeImport.Profile prof = section_i.Profiles[j];
+                            IWBridge.ShapeImport.Profile prof = section.Profiles[j];
                             List<XYZ> loopPoints = new List<XYZ>();
 
                             // A profile with no positions adds no loop and no smooth flag, so
                             // later profile indexes j no longer line up with loop indexes.
                             if (prof.Positions.Count > 0)
                             {
-                                XYZ lp = _generator.IWToRevit(prof.Positions.First());
-                                loopPoints.Add(lp);
+                                XYZ lastPoint = _generator.IWToRevit(prof.Positions.First());
+                                loopPoints.Add(lastPoint);
                                 // The first position is compared with itself and skipped, so it is
                                 // not added twice; points closer than the short-curve tolerance to
                                 // the last kept point are dropped to avoid degenerate lines.
                                 foreach (Position iwpt in prof.Positions)
                                 {
                                     XYZ pt = _generator.IWToRevit(iwpt);
-                                    if (lp.DistanceTo(pt) > _generator.ShortCurveTolerance())
+                                    if (lastPoint.DistanceTo(pt) > _generator.ShortCurveTolerance())
                                     {
                                         loopPoints.Add(pt);
-                                        lp = pt;
+                                        lastPoint = pt;
                                     }
                                 }
                                 // Drops a closing point that repeats the start, because the loop
@@ -165,8 +165,8 @@ namespace Autodesk.IWExportToRevit
                             // using matching position indexes.
                             if (j > 1)
                             {
-                                IWBridge.ShapeImport.Profile prev2prof = section_i.Profiles[j - 2];
-                                IWBridge.ShapeImport.Profile prev1prof = section_i.Profiles[j - 1];
+                                IWBridge.ShapeImport.Profile prev2prof = section.Profiles[j - 2];
+                                IWBridge.ShapeImport.Profile prev1prof = section.Profiles[j - 1];
                                 // Only positions present in all three profiles are compared, so
                                 // profiles of different lengths are tested on their shared prefix.
                                 int nMinPositions = Math.Min(prof.Positions.Count, Math.Min(prev2prof.Positions.Count, prev1prof.Positions.Count));
@@ -239,7 +239,7 @@ namespace Autodesk.IWExportToRevit
                     List<CurveLoop> segmentCurveLoops = new List<CurveLoop>();
                     List<int> flaggedFaceIndexes = new List<int>();
 
-                    foreach (CurveLoop LoftThingy in circumferenceCurves)
+                    foreach (CurveLoop curveLoop in circumferenceCurves)
                     {
                         int currentIdx = segmentEndIdx + 1;
                         // Starts above any possible dot product (at least 3) so that with no
@@ -298,7 +298,7 @@ namespace Autodesk.IWExportToRevit
                             flaggedFaceIndexes = new List<int>();
                             flaggedFaceIndexes.Add(segmentStartIdx);
                         }
-                        segmentCurveLoops.Add(LoftThingy);
+                        segmentCurveLoops.Add(curveLoop);
                         segmentEndIdx++;
                     }
 
@@ -335,13 +335,13 @@ namespace Autodesk.IWExportToRevit
 
                         string failureReportString = reportErrors ? string.Format(Resources.Error20String, sectionString, j-1, j) : "";
 
-                        LoftedGeometry LoftThingy = new LoftedGeometry(_generator, circumferenceNormals, circumferenceOrigins, j - 1, j, extrudedSectionIsExterior, linearCurveLoops, graphicsStyleId, material.Id, failureReportString);
-                        if (LoftThingy.Geometry != null)
+                        LoftedGeometry loft = new LoftedGeometry(_generator, circumferenceNormals, circumferenceOrigins, j - 1, j, extrudedSectionIsExterior, linearCurveLoops, graphicsStyleId, material.Id, failureReportString);
+                        if (loft.Geometry != null)
                         {
                             if (extrudedSectionIsExterior)
-                                solidGeometries.Add(LoftThingy);
+                                solidGeometries.Add(loft);
                             else
-                                voidGeometries.Add(LoftThingy);
+                                voidGeometries.Add(loft);
                         }
                         else
                         {
