@@ -36,21 +36,20 @@ namespace Autodesk.IWExportToRevit
                     update.TimeMinute, update.TimeSecond, DateTimeKind.Utc);
                 m_updateDate.Text = date.ToLongDateString();
                 m_updateTime.Text = date.ToLongTimeString();
-                m_reNotes.Text = updateReq.UpdateInfo.Notes;
+                m_reNotes.Text = update.Notes;
 
                 // Other updates are appended only when Updates has more than two entries.
                 // Otherwise the notes show UpdateInfo alone.
                 if (updateReq.Updates.Count > 2)
                 {
                     StringBuilder sb = new StringBuilder();
-                    sb.Append(updateReq.UpdateInfo.Notes);
+                    sb.Append(update.Notes);
                     sb.Append("\r\n\r\n");
                     sb.Append(Resources.ApplyToMessage);
                     foreach (RevitUpdate upd in updateReq.Updates)
                     {
-                        // The cast forces a reference comparison, so the entry already shown as
-                        // UpdateInfo is skipped even if RevitUpdate overloads equality.
-                        if (upd.Update && (object)upd != (object)updateReq.UpdateInfo)
+                        // The entry already shown as UpdateInfo is skipped.
+                        if (upd.Update && upd != update)
                         {
                             DateTime updDate = new DateTime(upd.DateYear, upd.DateMonth, upd.DateDay, upd.TimeHour,
                                 upd.TimeMinute, upd.TimeSecond, DateTimeKind.Utc);

@@ -154,8 +154,7 @@ namespace Autodesk.IWExportToRevit
 
                   // ComboItem does not override Equals, so IndexOf matches by reference. The
                   // instance must come from m_catEnumList.
-                  int index = assocKVP.Value.Items.IndexOf(comboItem);
-                  assocKVP.Value.SelectedIndex = index;
+                  assocKVP.Value.SelectedIndex = assocKVP.Value.Items.IndexOf(comboItem);
 
                   found = true;
                   break;
@@ -168,8 +167,7 @@ namespace Autodesk.IWExportToRevit
                   ComboItem comboItem;
                   if (m_catEnumList.TryGetValue(BuiltInCategory.OST_GenericModel, out comboItem) && comboItem != null)
                   {
-                     int index = assocKVP.Value.Items.IndexOf(comboItem);
-                     assocKVP.Value.SelectedIndex = index;
+                     assocKVP.Value.SelectedIndex = assocKVP.Value.Items.IndexOf(comboItem);
                   }
                }
             }
@@ -186,7 +184,7 @@ namespace Autodesk.IWExportToRevit
       }
       #endregion
 
-      #region Expands / Colaposes
+      #region Expand / Collapse
 
       /// <summary>
       /// The header panel, the label and the arrow all route here. The down arrow means the section
@@ -292,7 +290,7 @@ namespace Autodesk.IWExportToRevit
       }
       #endregion
 
-      #region UI Behavour
+      #region UI Behaviour
       private static void OnSelectedValueChanged(object sender, EventArgs e)
       {
          var comboBox = sender as System.Windows.Forms.ComboBox;
@@ -325,9 +323,8 @@ namespace Autodesk.IWExportToRevit
       private WindowsStateProperties LoadWindowState()
       {
          // This is the same file that FormClosing writes.
-         string windowState = Path.Combine(App.GetAutodeskUserDataFolder(), "WindowState.json");
-         WindowsStateProperties settings = ImportImxCommand.ReadFromFileStream<WindowsStateProperties>(windowState);
-         return settings;
+         string filePath = Path.Combine(App.GetAutodeskUserDataFolder(), "WindowState.json");
+         return ImportImxCommand.ReadFromFileStream<WindowsStateProperties>(filePath);
       }
 
       private void CategorySettings_Load(object sender, EventArgs e)

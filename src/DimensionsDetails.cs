@@ -54,7 +54,7 @@ namespace Autodesk.IWExportToRevit
                 cnt += 1;
             }
             // This starts at 1 because the first tab already holds index 0.
-            int sliceCount = 1;
+            int tabIndex = 1;
             if (null != slicesDims)
             {
                 string sliceLoc;
@@ -68,7 +68,7 @@ namespace Autodesk.IWExportToRevit
                     foreach (KeyValuePair<string, string> slice in slicesDims)
                     {
                         TabPage newPage = new TabPage();
-                        newPage.TabIndex = sliceCount;
+                        newPage.TabIndex = tabIndex;
                         newPage.Text = Properties.Resources.SliceString;
                         ListView newList = setupPage(newPage, slice.Key);
                         // The count is reset here so that every slice tab starts with a LightGray
@@ -114,7 +114,7 @@ namespace Autodesk.IWExportToRevit
                             // follows each pair's position in the string.
                             cnt += 1;
                         }
-                        sliceCount += 1;
+                        tabIndex += 1;
                     }
                 }
             }
@@ -128,8 +128,8 @@ namespace Autodesk.IWExportToRevit
         {
             System.Windows.Forms.GroupBox newGroup = new System.Windows.Forms.GroupBox();
             System.Windows.Forms.ListView newList = new System.Windows.Forms.ListView();
-            System.Windows.Forms.ColumnHeader trueColName = new System.Windows.Forms.ColumnHeader();
-            System.Windows.Forms.ColumnHeader trueColValue = new System.Windows.Forms.ColumnHeader();
+            System.Windows.Forms.ColumnHeader colName = new System.Windows.Forms.ColumnHeader();
+            System.Windows.Forms.ColumnHeader colValue = new System.Windows.Forms.ColumnHeader();
             newGroup.SuspendLayout();
             newPage.SuspendLayout();
             SuspendLayout();
@@ -148,8 +148,8 @@ namespace Autodesk.IWExportToRevit
             // dimensionList
             // 
             newList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            trueColName,
-            trueColValue});
+            colName,
+            colValue});
             newList.Dock = System.Windows.Forms.DockStyle.Fill;
             newList.FullRowSelect = true;
             newList.GridLines = true;
@@ -160,13 +160,13 @@ namespace Autodesk.IWExportToRevit
             newList.TabIndex = 0;
             newList.UseCompatibleStateImageBehavior = false;
             newList.View = System.Windows.Forms.View.Details;
-            trueColName.Text = Properties.Resources.NameString;
-            trueColName.Width = 330;
-            trueColValue.Text = Properties.Resources.ValueString;
-            trueColValue.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            trueColValue.Width = 140;
+            colName.Text = Properties.Resources.NameString;
+            colName.Width = 330;
+            colValue.Text = Properties.Resources.ValueString;
+            colValue.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            colValue.Width = 140;
             // 
-            // pageOne
+            // newPage
             // 
             newPage.Controls.Add(newGroup);
             newPage.Name = "newPage";

@@ -37,7 +37,7 @@ namespace Autodesk.IWExportToRevit
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            using (SolidBrush br = new SolidBrush(BarColor))
+            using (SolidBrush br = new SolidBrush(m_barColor))
             {
                 // Maximum must be above zero, as it is the divisor. Example: width 300, value 25,
                 // Maximum 100 gives a 75-pixel fill.
@@ -140,17 +140,17 @@ namespace Autodesk.IWExportToRevit
         /// <summary>
         /// Alpha 98 of 255 makes the fill partly transparent over the background.
         /// </summary>
-        private Color BarColor = Color.FromArgb(98, 0, 162, 232);
+        private Color m_barColor = Color.FromArgb(98, 0, 162, 232);
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Color ProgressBarColor
         {
             get
             {
-                return BarColor;
+                return m_barColor;
             }
             set
             {
-                BarColor = value;
+                m_barColor = value;
                 this.Invalidate();
             }
         }

@@ -71,7 +71,7 @@ namespace Autodesk.IWExportToRevit
 					m_generatorLogInfos[logInfo.PartGuid + counter.ToString()] = logInfo;
                     ListViewItem item = new ListViewItem(SupportedImportTypes.TypeToTranslatedLabel(logInfo.TypeName), 0);
                     item.Tag = counter;
-					item.SubItems.Add(TypeToTranslatedLabel(logInfo.Severity));
+					item.SubItems.Add(SeverityToTranslatedLabel(logInfo.Severity));
 					item.SubItems.Add(logInfo.PartGuid);
 
 					m_listViewErrors.Items.Add(item);
@@ -102,9 +102,9 @@ namespace Autodesk.IWExportToRevit
 		/// <summary>
 		/// Unknown severities are shown as their raw text.
 		/// </summary>
-		private string TypeToTranslatedLabel(string value)
+		private string SeverityToTranslatedLabel(string severity)
 		{
-            switch(value)
+            switch(severity)
             {
                 case WarningStr:
                     return Resources.SeverityWarning;
@@ -113,7 +113,7 @@ namespace Autodesk.IWExportToRevit
                 case FatalStr:
                     return Resources.SeverityFatal;
                 default:
-                    return value;
+                    return severity;
             }
 
 		}

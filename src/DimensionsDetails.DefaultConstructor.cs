@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
 namespace Autodesk.IWExportToRevit
 {
