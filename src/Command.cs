@@ -51,7 +51,7 @@ namespace Autodesk.IWExportToRevit
             {
                 if (null == _updateSchema)
                 {
-                    _updateSchema = Schema.Lookup(new Guid("39C6F259-76C1-4D0A-8606-55F30DDC212F"));
+                    _updateSchema = Schema.Lookup(new Guid(Generator.REVIT_SCHEMA_UPDATE_GUID));
                 }
                 return _updateSchema;
             }

@@ -3906,7 +3906,7 @@ namespace Autodesk.IWExportToRevit
         /// Compared as upper-case strings in IsRevitSchemaEntity.
         /// </summary>
         internal static string REVIT_SCHEMA_CREATE_GUID = "0E213780-EE4E-4793-BB46-971C920AE770";
-        private static string REVIT_SCHEMA_UPDATE_GUID = "39C6F259-76C1-4D0A-8606-55F30DDC212F";
+        internal static string REVIT_SCHEMA_UPDATE_GUID = "39C6F259-76C1-4D0A-8606-55F30DDC212F";
         /// <summary>
         /// Key of the location entry in the slices map.
         /// </summary>
